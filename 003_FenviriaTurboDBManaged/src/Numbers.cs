@@ -1,0 +1,24 @@
+using System;
+
+namespace Fenviria.TurboDBManaged {
+	internal class Numbers {
+		public static Int64 MakeInt64(int lowInt32, int highInt32) {
+			Int64 result = lowInt32;
+			// The low value is sign-extended first, so a negative low int sets all the high bits
+			// before the OR. MakeInt64(-1, 5) gives -1, not 0x5FFFFFFFF.
+			result |= (Int64)highInt32 << 32;
+			return result;
+		}
+		
+
+		public static int HighInt32(Int64 int64) {
+			// An arithmetic shift, so the sign of the high half is kept.
+			return (int)(int64 >> 32);
+		}
+
+
+		public static int LowInt32(Int64 int64) {
+			return (int) int64;
+		}
+	}
+}

@@ -1,0 +1,32 @@
+using Fenviria.Utilities;
+
+namespace Fenviria.TurboDBManaged
+{
+	class AlterCatalogStatement : DdlStatement
+	{
+
+		internal AlterCatalogStatement(LocalSession session) : 
+			base(session)
+		{
+			// NOP
+		}
+
+
+		internal override string SqlText {
+			get { return "ALTER CATALOG"; }
+		}
+
+
+		/// <summary>
+		/// Existing locks are released first, presumably so compacting the catalog is not blocked
+		/// by this session's own locks.
+		/// </summary>
+		internal override int DoExecute()
+		{
+			// First, we release any old locks (TableReader, TableWriter, ...)
+			session.LockClient.ReleaseAllLocks();
+            session.CompressDatabase();
+			return -1;
+		}
+	}
+}
