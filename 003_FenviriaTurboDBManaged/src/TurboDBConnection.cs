@@ -308,14 +308,14 @@ namespace Fenviria.TurboDBManaged
             // The plain form and the zero-padded form come from the same three numbers. For
             // example, 6, 2 and 45 give "6.2.45" and "06.02.045".
             string serverVersion1 = string.Format("{0}.{1}.{2}",
-                TurboDBLibraryWrapper.TDBMajorVersion,
-                TurboDBLibraryWrapper.TDBMinorVersion,
-                TurboDBLibraryWrapper.TDBBuildNo);
+                VersionInfo.MajorVersion,
+                VersionInfo.MinorVersion,
+                VersionInfo.BuildVersion);
 
             string serverVersion2 = string.Format("{0:00}.{1:00}.{2:000}",
-                TurboDBLibraryWrapper.TDBMajorVersion,
-                TurboDBLibraryWrapper.TDBMinorVersion,
-                TurboDBLibraryWrapper.TDBBuildNo);
+                VersionInfo.MajorVersion,
+                VersionInfo.MinorVersion,
+                VersionInfo.BuildVersion);
 
             DataRowCollection rows = table.Rows;
             rows.Add(new object[]
@@ -1216,7 +1216,7 @@ namespace Fenviria.TurboDBManaged
             table.Columns.Add("numeric_precision", typeof(byte));
             table.Columns.Add("numeric_scale", typeof(int));
 
-            List<RoutineInfo> routines = Session.MainCatalog.UserRoutines;
+            RoutineList routines = Session.MainCatalog.UserRoutines;
 
             foreach (RoutineInfo r in routines)
             {
@@ -1703,9 +1703,9 @@ namespace Fenviria.TurboDBManaged
                 // This uses the same zero-padded format as DataSourceProductVersionNormalized, so
                 // both report the same text.
                 return string.Format("{0:00}.{1:00}.{2:000}",
-                TurboDBLibraryWrapper.TDBMajorVersion ,
-                TurboDBLibraryWrapper.TDBMinorVersion ,
-                TurboDBLibraryWrapper.TDBBuildNo);
+                VersionInfo.MajorVersion ,
+                VersionInfo.MinorVersion ,
+                VersionInfo.BuildVersion);
 			}
 		}
 

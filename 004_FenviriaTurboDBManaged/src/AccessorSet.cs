@@ -1,3 +1,4 @@
+using Fenviria.Utilities;
 using System.Collections;
 using System.Collections.Generic;
 

@@ -64,7 +64,7 @@ namespace Fenviria.TurboDBManaged
 										stmt = newRecord == null ? fk.DeleteActionStatement : fk.UpdateActionStatement;
 										for (int col = 0; col < fk.ParentIndex.Definition.Length; ++col)
 										{
-											ColumnDefinition cd = table.ColumnDefinitions[fk.ParentIndex.Definition[col].ColumnIndex];
+											ColumnDefinition cd = table.ColumnDefinitions[((IndexVector)fk.ParentIndex.Definition)[col].ColumnIndex];
 											stmt.Parameters.SetParameterValue("old_" + cd.Name, Table.GetRecordValue(prevRecord, cd));
 											stmt.Parameters.SetParameterValue("new_" + cd.Name, Convert.DBNull);
 										}
@@ -74,7 +74,7 @@ namespace Fenviria.TurboDBManaged
 										stmt = newRecord == null ? fk.DeleteActionStatement : fk.UpdateActionStatement;
 										for (int col = 0; col < fk.ParentIndex.Definition.Length; ++col)
 										{
-											ColumnDefinition cd = table.ColumnDefinitions[fk.ParentIndex.Definition[col].ColumnIndex];
+											ColumnDefinition cd = table.ColumnDefinitions[((IndexVector)fk.ParentIndex.Definition)[col].ColumnIndex];
 											stmt.Parameters.SetParameterValue("old_" + cd.Name, Table.GetRecordValue(prevRecord, cd));
 											// On a cascade delete there are no new values, so only
 											// the "old_" parameters used by the DELETE search
@@ -1089,7 +1089,7 @@ namespace Fenviria.TurboDBManaged
 			// define parameters
 			for (int i = 0; i < foreignKey.ParentIndex.Definition.Length; ++i)
 			{
-				ColumnDefinition cd = parentTable.ColumnDefinitions[foreignKey.ParentIndex.Definition[i].ColumnIndex];
+				ColumnDefinition cd = parentTable.ColumnDefinitions[((IndexVector)foreignKey.ParentIndex.Definition)[i].ColumnIndex];
 				block.Parameters.AddParameter("old_" + cd.Name, cd.Domain);
 			}
 			block.AddStatement(deleteStmt);
@@ -1105,8 +1105,8 @@ namespace Fenviria.TurboDBManaged
 			int length = System.Math.Min(fk.Index.Definition.Length, fk.ParentIndex.Definition.Length);
 			for (int i = length - 1; i >= 0; --i)
 			{
-				sc = new BooleanTerm(new ScalarComparison(false, new Expression(new ColumnReference(null, t.ColumnDefinitions[fk.Index.Definition[i].ColumnIndex].Name)),
-				  new Expression(new ColumnReference("old_" + table.ColumnDefinitions[fk.ParentIndex.Definition[i].ColumnIndex].Name)), ComparisonOperator.Equal), sc);
+				sc = new BooleanTerm(new ScalarComparison(false, new Expression(new ColumnReference(null, t.ColumnDefinitions[((IndexVector)fk.Index.Definition)[i].ColumnIndex].Name)),
+				  new Expression(new ColumnReference("old_" + table.ColumnDefinitions[((IndexVector)fk.ParentIndex.Definition)[i].ColumnIndex].Name)), ComparisonOperator.Equal), sc);
 			}
 			// Each term wraps the one built before it, so looping from the last column down yields
 			// the conditions in column order. With two key columns the result is child[0] = old_p0
@@ -1123,7 +1123,7 @@ namespace Fenviria.TurboDBManaged
 			// define parameters
 			for (int i = 0; i < foreignKey.ParentIndex.Definition.Length; ++i)
 			{
-				ColumnDefinition cd = parentTable.ColumnDefinitions[foreignKey.ParentIndex.Definition[i].ColumnIndex];
+				ColumnDefinition cd = parentTable.ColumnDefinitions[((IndexVector)foreignKey.ParentIndex.Definition)[i].ColumnIndex];
 				block.Parameters.AddParameter("old_" + cd.Name, cd.Domain);
 			}
 			block.AddStatement(q);
@@ -1140,8 +1140,8 @@ namespace Fenviria.TurboDBManaged
 			// define assignments and parameters
 			for (int i = 0; i < foreignKey.ParentIndex.Definition.Length; ++i)
 			{
-				ColumnDefinition cd = parentTable.ColumnDefinitions[foreignKey.ParentIndex.Definition[i].ColumnIndex];
-				updateStmt.AddAssignment(new Assignment(childTable.ColumnDefinitions[foreignKey.Index.Definition[i].ColumnIndex].Name,
+				ColumnDefinition cd = parentTable.ColumnDefinitions[((IndexVector)foreignKey.ParentIndex.Definition)[i].ColumnIndex];
+				updateStmt.AddAssignment(new Assignment(childTable.ColumnDefinitions[((IndexVector)foreignKey.Index.Definition)[i].ColumnIndex].Name,
 					new Expression(new ColumnReference("new_" + cd.Name))));
 				block.Parameters.AddParameter("old_" + cd.Name, cd.Domain);
 				block.Parameters.AddParameter("new_" + cd.Name, cd.Domain);
@@ -1417,7 +1417,7 @@ namespace Fenviria.TurboDBManaged
 									ac.AddNew();
 									ac.Fields[0].SetString(table.Name, false);								// TableName
 									ac.Fields[1].SetString(index.Name, false);								// IndexName
-									ac.Fields[2].SetString(table.ColumnDefinitions[index.Definition.GetColumnIndex(ordinal)].Name, false);		// ColumnName
+									ac.Fields[2].SetString(table.ColumnDefinitions[((IndexVector)index.Definition).GetColumnIndex(ordinal)].Name, false);		// ColumnName
 									ac.Fields[3].SetLong(ordinal + 1, false);								// Ordinal
 									ac.Fields[4].SetLong(index.Definition.IsDescending(ordinal) ? 2 : 1, false);		// SortDirection
 									ac.Post();

@@ -1,3 +1,4 @@
+#if TURBODB_OWN_DATA_TYPES
 using System;
 
 namespace Fenviria.TurboDBManaged
@@ -74,3 +75,4 @@ namespace Fenviria.TurboDBManaged
 		#endregion
 	}
 }
+#endif

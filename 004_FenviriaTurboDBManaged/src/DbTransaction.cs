@@ -1,3 +1,4 @@
+#if TURBODB_OWN_DATA_TYPES
 using System;
 
 
@@ -35,3 +36,4 @@ namespace Fenviria.TurboDBManaged
 		#endregion
 	}
 }
+#endif

@@ -25,7 +25,9 @@ namespace Fenviria.TurboDBManaged
 
 	internal delegate void RecordNeededEvent();
 
+#if TURBODB_OWN_DATA_TYPES
 	public delegate void StateChangeEventHandler(object sender, StateChangeEventArgs e);
+#endif
 
 	public delegate void TurboDBPasswordNeededEventHandler(object sender, TurboDBPasswordNeededEventArgs e);
 

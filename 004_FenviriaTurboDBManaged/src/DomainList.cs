@@ -17,7 +17,7 @@ namespace Fenviria.TurboDBManaged
             // The universal domain stays at index 0, ahead of every typed domain.
             domains.Add(new UniversalDomain());
 			// create some often used domains
-			for (TurboDBType type = 0; type <= TurboDBType.LargeString; ++type)
+			for (TurboDBType type = 0; type <= TurboDBType.Guid; ++type)
 			{
                 switch (type)
                 {

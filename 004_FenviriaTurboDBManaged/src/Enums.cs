@@ -6,12 +6,14 @@ using System;
 
 namespace Fenviria.TurboDBManaged
 {
+#if TURBODB_OWN_DATA_TYPES
 	internal enum BlobFileState
 	{
 		Close,
 		Open,
 		Defect
 	}
+#endif
 
 	/// <summary>
 	/// Flag values are powers of two, so options combine with bitwise OR; for example Fixed |
@@ -31,6 +33,7 @@ namespace Fenviria.TurboDBManaged
 		Enhanced = 128
 	}
 
+#if TURBODB_OWN_DATA_TYPES
 	[Flags]
 	public enum CommandBehavior
 	{
@@ -42,13 +45,16 @@ namespace Fenviria.TurboDBManaged
 		SequentialAccess,
 		CloseConnection
 	}
+#endif
 
+#if TURBODB_OWN_DATA_TYPES
 	public enum CommandType
 	{
 		Text,
 		StoredProcedure,
 		TableDirect
 	}
+#endif
 
 	[Flags]
 	internal enum CompareOptions
@@ -71,6 +77,7 @@ namespace Fenviria.TurboDBManaged
 		Undefined
 	}
 
+#if TURBODB_OWN_DATA_TYPES
 	internal enum ComparisonOperator
 	{
 		IsNull,
@@ -85,7 +92,9 @@ namespace Fenviria.TurboDBManaged
 		In,
 		Exists
 	}
+#endif
 
+#if TURBODB_OWN_DATA_TYPES
 	[Flags]
 	public enum ConnectionState
 	{
@@ -96,7 +105,9 @@ namespace Fenviria.TurboDBManaged
 		Fetching,
 		Broken
 	}
+#endif
 
+#if TURBODB_OWN_DATA_TYPES
 	public enum DataRowVersion
 	{
 		Original,
@@ -104,6 +115,7 @@ namespace Fenviria.TurboDBManaged
 		Proposed,
 		Default
 	}
+#endif
 
 	public enum EncryptionType
 	{
@@ -200,6 +212,7 @@ namespace Fenviria.TurboDBManaged
 		Defect
 	}
 
+#if TURBODB_OWN_DATA_TYPES
 	public enum IsolationLevel
 	{
 		Uspecified,
@@ -210,6 +223,7 @@ namespace Fenviria.TurboDBManaged
 		Serializable,
 		Snapshot
 	}
+#endif
 
 	internal enum LockType
 	{
@@ -218,6 +232,7 @@ namespace Fenviria.TurboDBManaged
 		Writing
 	}
 
+#if TURBODB_OWN_DATA_TYPES
 	public enum ParameterDirection
 	{
 		Input,
@@ -225,6 +240,7 @@ namespace Fenviria.TurboDBManaged
 		InputOutput,
 		ReturnValue
 	}
+#endif
 
 	internal enum Quantifier
 	{
@@ -328,6 +344,7 @@ namespace Fenviria.TurboDBManaged
 		Guid
 	}
 
+#if TURBODB_OWN_DATA_TYPES
 	public enum UpdateRowSource
 	{
 		None,
@@ -335,6 +352,7 @@ namespace Fenviria.TurboDBManaged
 		FirstReturnedRecord,
 		Both
 	}
+#endif
 
 	/// <summary>
 	/// Empty and Null are separate states, and a value counts as assigned only in Set.

@@ -1,4 +1,5 @@
 using System;
+using Fenviria.Utilities;
 
 namespace Fenviria.TurboDBManaged {
 	/// <summary>

@@ -28,14 +28,14 @@ namespace Fenviria.TurboDBManaged {
 		#region Methods
 
 		#region overrides of Factor class
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new CurrentRecordIdFunction(this);
 		}
 
 		#endregion
 
 		#region overrides of Function class
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			base.Prepare (primaryContext, secondaryContext, sessionServices);
 			// Passing false asks the catalog for the table; a null result means no table by that
 			// name and stops preparation with an error.
@@ -52,7 +52,7 @@ namespace Fenviria.TurboDBManaged {
 			value.SetLong(table.GetCurrentRecordId(), false);
 		}
 
-		protected internal override void Unprepare () {
+		internal override void Unprepare () {
 			base.Unprepare ();
 		}
 		#endregion
@@ -62,7 +62,7 @@ namespace Fenviria.TurboDBManaged {
 		#region Properties
 
 		#region overrides of Expression class
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get { return string.Format("CurrentRecordId('{0}')", tableName); }
 		}
 		#endregion
@@ -94,11 +94,11 @@ namespace Fenviria.TurboDBManaged {
 
 		#region Methods
 		#region overrides of Factor class
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new CastFunction(this);
 		}
 
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get {
 				return "CAST("+ arguments[0].SqlText +" AS "+ targetDomain.SqlText +")";
 			}
@@ -108,7 +108,7 @@ namespace Fenviria.TurboDBManaged {
 		/// Only the argument is prepared here, not the base function, and the cast is checked
 		/// before the result value is created so an impossible cast fails at preparation time.
 		/// </summary>
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			arguments[0].Prepare(primaryContext, secondaryContext, sessionServices);
 			if (!arguments[0].Domain.IsCastableTo(targetDomain)) throw new TurboDBException(string.Format("{0} cannot be cast to {1}", arguments[0].Domain.SqlText, targetDomain.SqlText));
 			// The result carries the target domain, inverted when the function is negated.
@@ -175,7 +175,7 @@ namespace Fenviria.TurboDBManaged {
 
 		#region Methods
 		#region overrides of Factor class
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new ExtractFunction(this);
 		}
 		#endregion
@@ -185,7 +185,7 @@ namespace Fenviria.TurboDBManaged {
 		/// The session services are kept because the week number and weekday name depend on the
 		/// session culture at calculation time.
 		/// </summary>
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			this.sessionServices = sessionServices;
 			arguments[0].Prepare(primaryContext, secondaryContext, sessionServices);
 			switch (arguments[0].Domain.BaseType) {
@@ -285,7 +285,7 @@ namespace Fenviria.TurboDBManaged {
 		#region Properties
 
 		#region overrides of Expression class
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get {
 				return "EXTRACT ("+ ExtractName +" FROM "+ arguments[0].SqlText +")";
 			}
@@ -328,13 +328,13 @@ namespace Fenviria.TurboDBManaged {
 
 		#region Methods
 		#region overrides of Factor class
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new NullIfFunction(this);
 		}
 		#endregion
 
 		#region overrides of Function class
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			base.Prepare(primaryContext, secondaryContext, sessionServices);
 			// The two arguments must be comparable. Each direction of conversion is tried first,
 			// and then a domain is forced on one argument, so an untyped argument can take the
@@ -360,7 +360,7 @@ namespace Fenviria.TurboDBManaged {
 		#endregion
 
 		#region Properties
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get {
 				return "NULLIF("+ arguments[0].SqlText +", "+ arguments[1].SqlText +")";
 			}

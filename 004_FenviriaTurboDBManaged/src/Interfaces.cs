@@ -23,10 +23,12 @@ namespace Fenviria.TurboDBManaged
 		void AdjustForeignKeys(Table table, byte[] prevRecord, byte[] newRecord);
 	}
 
+#if TURBODB_OWN_DATA_TYPES
 	public interface ICloneable
 	{
 		object Clone();
 	}
+#endif
 
 	/// <summary>
 	/// A cursor is disposable and forward-only: MoveFirst starts the scan and MoveNext continues

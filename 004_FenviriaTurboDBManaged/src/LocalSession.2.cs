@@ -20,7 +20,7 @@ namespace Fenviria.TurboDBManaged {
 		/// </summary>
 		public void AddVariable(string scopeName, string name, Domain domain) {
 			if (Find(scopeName, name) != null)
-				throw new TurboDBException("A variable named '{0}.{1}' already exists in this scope.", scopeName, name);
+				throw new TurboDBException("A variable named '{0}.{1}' already exists in this scope.", null, scopeName, name);
 			variables.Add(new ValueField(scopeName, name, domain.CreateDataValue()));
 		}
 
@@ -59,7 +59,7 @@ namespace Fenviria.TurboDBManaged {
 
 		public void SetParameterValue(string name, object value) {
 			if (value == null)
-				throw new TurboDBException("Parameter '{0}' has no value.", name);
+				throw new TurboDBException("Parameter '{0}' has no value.", null, name);
 
 			Field variable;
 
@@ -300,7 +300,7 @@ namespace Fenviria.TurboDBManaged {
 			base.Setup(variables);
 			variable = variables.Find("_Param", variableName);
 			if (variable == null)
-				throw new TurboDBException("Variable or parameter '{0}' not found.", variableName);
+				throw new TurboDBException("Variable or parameter '{0}' not found.", null, variableName);
 			expression.Prepare(null, variables, session);
 			// The type check runs once at setup, against the prepared expression's domain;
 			// assignment at run time relies on it.

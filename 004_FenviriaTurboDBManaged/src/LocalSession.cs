@@ -332,9 +332,9 @@ namespace Fenviria.TurboDBManaged {
 				// call only restarts it.
 				MainCatalog.SetModificationLog(transaction);
 			} else {
-				// A transaction that exists but is not in the Inexistent state cannot be
+				// A transaction that exists but is not in the Inactive state cannot be
 				// restarted, so only one transaction runs at a time.
-				if (transaction.State != TransactionState.Inexistent)
+				if (transaction.State != TransactionState.Inactive)
 					throw new InvalidOperationException("There is already a transaction running.");
 			}
 			transaction.StartTransaction();

@@ -814,7 +814,6 @@ namespace Fenviria.TurboDBManaged
 		public PageManager()
 		{
 			isolatedStorage = null;
-			isolatedStorage = IsolatedStorageFile.GetUserStoreForApplication();
 			tablespaces = new Dictionary<string, Tablespace>();
 			random = new Random();
 		}

@@ -76,27 +76,27 @@ namespace Fenviria.TurboDBManaged {
             functionInfos.BeginInsert();
 
             // Count takes zero or more arguments, so COUNT(*) is accepted alongside COUNT(x).
-            functionInfos.AddRoutine(new AggregateInfo("Count", PrepCount, typeof(StandardAggregate), TurboDBType.LargeInt, 0, TurboDBType.None));
+            functionInfos.AddRoutine(new AggregateInfo("Count", PrepCount, typeof(StandardAggregate), TurboDBType.LargeInt, 0, TurboDBType.Unknown));
 
             functionInfos.AddRoutine(new AggregateInfo("Min", PrepMinMax, typeof(StandardAggregate),
-                0, 1, TurboDBType.None));
+                0, 1, TurboDBType.Unknown));
 
             functionInfos.AddRoutine(new AggregateInfo("Max", PrepMinMax, typeof(StandardAggregate),
-                0, 1, TurboDBType.None));
+                0, 1, TurboDBType.Unknown));
 
             functionInfos.AddRoutine(new AggregateInfo("Sum", PrepSum, typeof(StandardAggregate),
-                0, 1, TurboDBType.None));
+                0, 1, TurboDBType.Unknown));
 
             functionInfos.AddRoutine(new AggregateInfo("Avg", PrepAvg, typeof(StandardAggregate),
-                0, 1, TurboDBType.None));
+                0, 1, TurboDBType.Unknown));
 
             functionInfos.AddRoutine(new AggregateInfo("StdDev", PrepStdDev, typeof(StandardAggregate),
-                0, 1, TurboDBType.None));
+                0, 1, TurboDBType.Unknown));
 
             // Max2 is its own class without a preparation function, so InitAggregationType never
             // has to handle its name.
             functionInfos.AddRoutine(new AggregateInfo("Max2", null, typeof(Max2ndAggregate),
-                0, 1, TurboDBType.None));
+                0, 1, TurboDBType.Unknown));
 
             functionInfos.EndInsert();
         }
@@ -115,7 +115,7 @@ namespace Fenviria.TurboDBManaged {
 			this.type = source.type;
 		}
 
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new StandardAggregate(this);
 		}
 
@@ -123,12 +123,12 @@ namespace Fenviria.TurboDBManaged {
         /// Instances built by the activator get their aggregation type here, since the
         /// parameterless constructor does not set it.
         /// </summary>
-        protected internal override void SetFunctionInfo(RoutineInfo info) {
+        internal override void SetFunctionInfo(RoutineInfo info) {
             base.SetFunctionInfo(info);
             InitAggregationType();
         }
 
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get {
 				switch (type) {
 					case FunctionType.Min:		return "MIN(" + arguments[0].SqlText + ")";
@@ -142,7 +142,7 @@ namespace Fenviria.TurboDBManaged {
 			}
 		}
 
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			base.Prepare(primaryContext, secondaryContext, sessionServices);
 			switch (type) {
 				case FunctionType.Avg:
@@ -172,7 +172,7 @@ namespace Fenviria.TurboDBManaged {
 			}
 		}
 
-		protected internal override void Unprepare () {
+		internal override void Unprepare () {
 			value = null;
 			value1 = null;
 			value2 = null;
@@ -391,15 +391,15 @@ namespace Fenviria.TurboDBManaged {
 			this.terminateMethodInfo = source.terminateMethodInfo;
 		}
 
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new UserClrAggregate(this);
 		}
 
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get { return base.SqlText; }
 		}
 
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			base.Prepare(primaryContext, secondaryContext, sessionServices);
 
 			// Check if there is a class <className> inside of the assembly <assemblyName>
@@ -489,15 +489,15 @@ namespace Fenviria.TurboDBManaged {
 
 		public Max2ndAggregate(Max2ndAggregate source) : base(source) {}
 
-		protected internal override Factor Clone () {
+		internal override Factor Clone () {
 			return new Max2ndAggregate(this);
 		}
 
-		protected internal override string SqlText {
+		internal override string SqlText {
 			get { return "MAX2(" + arguments[0].SqlText + ")"; }
 		}
 
-		protected internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
+		internal override void Prepare (IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
 			base.Prepare(primaryContext, secondaryContext, sessionServices);
 			// Both trackers use the sum type of the argument domain, and the result takes that
 			// same domain.
@@ -529,7 +529,7 @@ namespace Fenviria.TurboDBManaged {
 			value.Assign(max2nd, false);
 		}
 
-		protected internal override void Unprepare () {
+		internal override void Unprepare () {
 			max2nd = null;
 			max1st = null;
 			base.Unprepare ();

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Globalization;
 using Fenviria.TurboDBManaged.Util;
+using Error = Fenviria.TurboDBManaged;
 using Fenviria.Utilities;
 
 namespace Fenviria.TurboDBManaged {

@@ -1,3 +1,5 @@
+using Fenviria.Utilities;
+
 namespace Fenviria.TurboDBManaged {
 	/// <summary>
 	/// Contains a subordinate search condition as defined by the BNF:

@@ -1,8 +1,10 @@
 using System;
+using System.Data.Common;
 using Fenviria.Utilities;
 
 namespace Fenviria.TurboDBManaged
 {
+#if TURBODB_OWN_DATA_TYPES
 	public class DbException : Exception
 	{
 		public DbException(string message)
@@ -12,6 +14,7 @@ namespace Fenviria.TurboDBManaged
 			: base(message, innerException) {
 		}
 	}
+#endif
 
 
 	public class TurboDBException : DbException {

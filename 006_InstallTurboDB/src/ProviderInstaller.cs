@@ -65,6 +65,7 @@ namespace InstallTurboDB
 
         public bool LoadAssembly(String AssemblyName)
         {
+            turboDBType = TurboDBType.invalid;
             try
             {
                 TurboDB = Assembly.LoadFrom(AssemblyName);

@@ -1,0 +1,61 @@
+using System;
+using System.Xml;
+using TurboDBPilot;
+using Xunit;
+
+namespace Tests
+{
+    public class DatabaseDirectoryTests
+    {
+        const string directoryXml =
+            "<turboDBDirectory>" +
+            "<database name=\"Sales\" datasource=\"C:\\Data\\Sales.dat\"><commands>" +
+            "<command name=\"CustomerById\"><text>SELECT * FROM Customers WHERE Id = :Id</text><parameters>" +
+            "<parameter name=\"Id\" direction=\"Input\" datatype=\"Int32\" />" +
+            "<parameter name=\"Count\" direction=\"Output\" datatype=\"Int64\" />" +
+            "</parameters></command>" +
+            "<command name=\"AllOrders\"><text>SELECT * FROM Orders</text><parameters /></command>" +
+            "</commands></database>" +
+            "<database name=\"Stock\" datasource=\"C:\\Data\\Stock.dat\"><commands>" +
+            "<command name=\"SetAmount\"><text>UPDATE Items SET Amount = :Amount</text><parameters>" +
+            "<parameter name=\"Amount\" direction=\"Input\" datatype=\"Double\" />" +
+            "</parameters></command>" +
+            "</commands></database>" +
+            "</turboDBDirectory>";
+
+        static DatabaseDirectory Load(string xml)
+        {
+            XmlDocument document = new XmlDocument();
+            document.LoadXml(xml);
+            return new DatabaseDirectory(document);
+        }
+
+        [Fact]
+        public void LoadAndSaveKeepsTheFile()
+        {
+            Assert.Equal(directoryXml, Load(directoryXml).CreateXml().OuterXml);
+        }
+
+        [Fact]
+        public void FindDatabaseByDataSourceIgnoresCase()
+        {
+            DatabaseDirectory directory = Load(directoryXml);
+            Assert.Equal("Stock", directory.FindDatabaseByDataSource("c:\\data\\STOCK.DAT").Name);
+            Assert.Null(directory.FindDatabaseByDataSource("C:\\Data\\Unknown.dat"));
+        }
+
+        [Fact]
+        public void OtherRootElementThrows()
+        {
+            Exception e = Assert.Throws<Exception>(() => Load("<directory />"));
+            Assert.Equal("XML document needs root element turboDBDirectory.", e.Message);
+        }
+
+        [Fact]
+        public void DatabaseChildOtherThanCommandsThrows()
+        {
+            Exception e = Assert.Throws<Exception>(() => Load("<turboDBDirectory><database name=\"Sales\" datasource=\"Sales.dat\"><tables /></database></turboDBDirectory>"));
+            Assert.Equal("database tag requires children tables and commands.", e.Message);
+        }
+    }
+}
