@@ -366,7 +366,7 @@ namespace Fenviria.TurboDBManaged {
 				foreach (Key key in tableSubExpression.Keys) {
 					bool[] foundKeyColumns = new bool[key.ColumnCount];
 					// search for key columns in result
-					Key resultKey = new Key(false);
+					Key resultKey = new Key(key.IsPrimary);
 					foreach (Field field in fields) {
 						int keyColumn = tableSubExpression.Fields.IndexOf(field);
 						if (keyColumn < 0 && field is RenameField)
