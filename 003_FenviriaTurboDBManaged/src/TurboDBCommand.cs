@@ -467,7 +467,9 @@ namespace Fenviria.TurboDBManaged
 		protected override void Dispose(bool disposing)
 		{
 			// Releases this command's reference to the compiled command; open readers keep theirs.
-			Unprepare();
+			// A finalizer leaves it to the session, whose commands it must not touch from its thread.
+			if (disposing)
+				Unprepare();
 			base.Dispose(disposing);
 		}
 

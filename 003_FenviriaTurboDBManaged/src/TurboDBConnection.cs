@@ -348,6 +348,7 @@ namespace Fenviria.TurboDBManaged
         private DataTable GetColumns(string[] restrictionValues)
         {
             string tableName = GetRestrictionValue(restrictionValues, 2);
+            string columnName = GetRestrictionValue(restrictionValues, 3);
 
             DataTable table = new DataTable("Columns");
             table.Columns.Add("table_catalog", typeof(string));
@@ -382,6 +383,8 @@ namespace Fenviria.TurboDBManaged
 
                     foreach (DataRow row in schema.Rows)
                     {
+                        if (!String.IsNullOrEmpty(columnName) && columnName != (string)row["ColumnName"])
+                            continue;
                         DataRowCollection rows = table.Rows;
                         rows.Add(new object[] {
                             DBNull.Value,           // table_catalog
@@ -994,7 +997,7 @@ namespace Fenviria.TurboDBManaged
             }
 
             // A null or unknown table name yields an empty collection instead of every table.
-            Table tbl = Session.GetTable(tableName);
+            Table tbl = tableName == null ? null : Session.GetTable(tableName);
 
             if (tbl!=null)
             {
@@ -1013,6 +1016,7 @@ namespace Fenviria.TurboDBManaged
         private DataTable GetIndexes(string[] restrictionValues)
         {
             string tableName = GetRestrictionValue(restrictionValues, 2);
+            string indexName = GetRestrictionValue(restrictionValues, 3);
 
             DataTable table = new DataTable("Indexes");
             table.Columns.Add("constraint_catalog", typeof(string));
@@ -1024,7 +1028,7 @@ namespace Fenviria.TurboDBManaged
             table.Columns.Add("is_unique", typeof(bool));
             table.Columns.Add("is_primary", typeof(bool));
 
-            Table tbl = Session.GetTable(tableName);
+            Table tbl = tableName == null ? null : Session.GetTable(tableName);
 
             if (tbl != null)
             {
@@ -1049,6 +1053,8 @@ namespace Fenviria.TurboDBManaged
 
                 foreach (Index i in tbl.Indexes)
                 {
+                    if (!string.IsNullOrEmpty(indexName) && i.Name != indexName)
+                        continue;
                     DataRowCollection rows = table.Rows;
                     rows.Add(new object[] {
                                             DBNull.Value,           // constraint_catalog
@@ -1071,6 +1077,7 @@ namespace Fenviria.TurboDBManaged
         {
             string tableName = GetRestrictionValue(restrictionValues, 2);
             string indexName = GetRestrictionValue(restrictionValues, 3);
+            string columnName = GetRestrictionValue(restrictionValues, 4);
 
 
             DataTable table = new DataTable("IndexColumns");
@@ -1084,7 +1091,7 @@ namespace Fenviria.TurboDBManaged
             table.Columns.Add("ordinal_position", typeof(string));
             table.Columns.Add("KeyType", typeof(ushort));
 
-            Table tbl = Session.GetTable(tableName);
+            Table tbl = tableName == null ? null : Session.GetTable(tableName);
 
             if (tbl != null)
             {
@@ -1103,7 +1110,9 @@ namespace Fenviria.TurboDBManaged
                                 // Ordinals count from 1 in index key order, and each row resolves
                                 // the column name through the key's column index.
                                 ordinalPosition++;
-                                AddSchemaIndexColumnsRow(table, tbl.Name, ind.Name, tbl.ColumnDefinitions[((IndexVector)ind.Definition)[j].ColumnIndex].Name, ordinalPosition, 0);
+                                string column = tbl.ColumnDefinitions[((IndexVector)ind.Definition)[j].ColumnIndex].Name;
+                                if (string.IsNullOrEmpty(columnName) || column == columnName)
+                                    AddSchemaIndexColumnsRow(table, tbl.Name, ind.Name, column, ordinalPosition, 0);
                             }
                         }
                     }
