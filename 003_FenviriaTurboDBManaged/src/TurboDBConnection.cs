@@ -1126,7 +1126,7 @@ namespace Fenviria.TurboDBManaged
         {
             DataTable table = new DataTable("MetaCollections");
             table.Columns.Add("CollectionName", typeof(string));
-            table.Columns.Add("NumberOfRestriction", typeof(int));
+            table.Columns.Add("NumberOfRestrictions", typeof(int));
             table.Columns.Add("NumberOfIdentifierParts", typeof(int));
 
             DataRowCollection rows = table.Rows;

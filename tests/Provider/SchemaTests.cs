@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.Common;
 using Fenviria.TurboDBManaged;
 using Xunit;
 
@@ -13,7 +14,9 @@ namespace Tests
         {
             using (TurboDBConnection connection = OpenCompany())
             {
-                List<string> names = Column(connection.GetSchema(), "CollectionName");
+                DataTable collections = connection.GetSchema();
+                Assert.Equal("0,0,0,0,0,4,4,4,4,5,4,5", string.Join(",", Column(collections, DbMetaDataColumnNames.NumberOfRestrictions)));
+                List<string> names = Column(collections, DbMetaDataColumnNames.CollectionName);
                 Assert.Equal("MetaDataCollections,DataSourceInformation,Restrictions,DataTypes,ReservedWords,Tables,Columns,ForeignKeys,Indexes,IndexColumns,Procedures,ProcedureParameters", string.Join(",", names));
                 names.AddRange(Column(connection.GetSchema("Restrictions"), "CollectionName"));
                 foreach (string name in names)
