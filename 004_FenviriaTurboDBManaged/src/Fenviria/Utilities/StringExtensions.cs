@@ -3,6 +3,9 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 
+// The DDEX plug-in quotes identifiers with QuoteString/UnquoteString.
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fenviria.TurboDBManaged.Ddex")]
+
 namespace Fenviria.Utilities
 {
 	/// <summary>
