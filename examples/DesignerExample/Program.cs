@@ -30,6 +30,7 @@ namespace DesignerExample
             surface.BeginLoad(typeof(Form));
             host = (IDesignerHost)surface.GetService(typeof(IDesignerHost));
 
+            Console.WriteLine("adding a connection, a command and a data adapter to the form");
             IComponent[] components = {
                 host.CreateComponent(typeof(TurboDBConnection), "turboDBConnection1"),
                 host.CreateComponent(typeof(TurboDBCommand), "turboDBCommand1"),
