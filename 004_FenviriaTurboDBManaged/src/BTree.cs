@@ -143,6 +143,9 @@ namespace Fenviria.TurboDBManaged {
 			headerPage.SetInt16(14, (short) 0);	//Set tree height to 0
 			headerPage.SetInt32(16, 0);			//No page
 			headerPage.SetInt32(24, 0);			//No free pages
+			// The cached pages hold their tiles, which the shrinking below frees.
+			foreach (PageSite page in pages)
+				if (page != null) page.UnloadPage();
 			//Shrink storage
 			headerPage.SetStorageSize(pageSize);
 		}

@@ -25,7 +25,11 @@ namespace Fenviria.TurboDBManaged
 		{
 			// First, we release any old locks (TableReader, TableWriter, ...)
 			session.LockClient.ReleaseAllLocks();
-            session.CompressDatabase();
+			// Closing the session disposes its commands, this statement among them, so the
+			// session is kept for the reopened database.
+			LocalSession compressed = session;
+            compressed.CompressDatabase();
+			session = compressed;
 			return -1;
 		}
 	}

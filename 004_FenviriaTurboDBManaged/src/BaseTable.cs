@@ -728,6 +728,12 @@ namespace Fenviria.TurboDBManaged {
       WriteIndexes();
     }
 
+    internal void RenameIndex(Index index, string newName) {
+      index.RenameStorage(CalcIndexFileName(newName, index.IsFulltext), false);
+      index.Name = newName;
+      WriteIndexes();
+    }
+
     internal void InitSystemIndexes() {
       // create hierarchical key indexes
       foreach (Key k in keys) {

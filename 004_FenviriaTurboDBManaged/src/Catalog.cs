@@ -516,8 +516,8 @@ namespace Fenviria.TurboDBManaged
 			catch (Exception exc)
 			{
 				// remove the new table
-				ILocker newLocker = newTable.Locker;
-				EraseBaseTable(newTable);
+				ILocker newLocker = prevTable.Locker;
+				EraseBaseTable(prevTable);
 				RenameBaseTable(table, targetName, true);
 				session.LockClient.ReleaseLock(newLocker, LockType.Writing);
 				Database.TheDatabase.LockManager.RemoveLocker(newLocker);

@@ -63,7 +63,8 @@ namespace Fenviria.TurboDBManaged {
 				Index index = table.GetIndex(oldName);
 				if (index == null) throw new TurboDBException(string.Format("Index '{0}' not found in table '{1}'", oldName, tableName));
 				// Rename index storage
-				index.RenameStorage(this.newName, false);
+				table.RenameIndex(index, this.newName);
+				table.CommitChanges();
 				if (!table.Name.StartsWith("sys_"))
 					session.MainCatalog.UpdateIndexSystemTables();
 			}

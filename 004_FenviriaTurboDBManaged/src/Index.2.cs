@@ -78,7 +78,7 @@ namespace Fenviria.TurboDBManaged
 
         #region Properties
 
-        internal string Name { get { return name; } }
+        internal string Name { get { return name; } set { name = value; } }
 
         internal bool InMemory { get { return inMemory; } }
 

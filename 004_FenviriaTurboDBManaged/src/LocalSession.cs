@@ -151,7 +151,8 @@ namespace Fenviria.TurboDBManaged {
 			// unchanged.
 			if (Path.GetExtension(location) == String.Empty)
 				location = Path.ChangeExtension(location, ".tdbd");
-			Database.TheDatabase.CreateCatalog(location, encryptionAlgorithm, password);
+			// The full path, because the catalog is found again under the name its session opens.
+			Database.TheDatabase.CreateCatalog(Database.TheDatabase.GetCatalogName(location), encryptionAlgorithm, password);
 		}
 
 

@@ -1758,7 +1758,7 @@ namespace Fenviria.TurboDBManaged {
 			AlterTableStatement result = new AlterTableStatement(session, this.lastTokenString);
 			ReadNextToken();
 			int size = 0;
-			EncryptionAlgorithm encryptionAlgorithm = EncryptionAlgorithm.Default;
+			EncryptionAlgorithm encryptionAlgorithm = EncryptionAlgorithm.None;
 			string password = null;
 			ParseTableProperties(ref size, ref encryptionAlgorithm, ref password);
 			result.EncryptionAlgorithm = encryptionAlgorithm;

@@ -117,7 +117,7 @@ namespace Fenviria.Utilities
 
 		/// <summary>
 		/// Compares two texts character by character; a shorter text that is a prefix of the other
-		/// is less.
+		/// is less. Returns -1, 0 or 1, as the index trees need.
 		/// </summary>
 		public static int TdbCompareStrings(this IStringIterator string1, IStringIterator string2, bool caseSensitive)
 		{
@@ -143,7 +143,7 @@ namespace Fenviria.Utilities
 				c1 = char.ToUpperInvariant(c1);
 				c2 = char.ToUpperInvariant(c2);
 			}
-			return c1.CompareTo(c2);
+			return Math.Sign(c1.CompareTo(c2));
 		}
 
 		/// <summary>
