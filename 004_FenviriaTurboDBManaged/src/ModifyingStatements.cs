@@ -117,8 +117,8 @@ namespace Fenviria.TurboDBManaged {
 			// map column names to column indexes
 			this.columnIndexes = new List<int>(Accessor.Table.ColumnCount);
 			// Without a column list all columns that are not read-only are filled, in definition
-			// order.
-			if (columnNames.Count == 0)
+			// order. DEFAULT VALUES, which has neither columns nor values, fills none.
+			if (columnNames.Count == 0 && (values.Count > 0 || sourceQuery != null))
 			{
 				foreach (ColumnDefinition cdef in Accessor.Table.ColumnDefinitions)
 					if (!cdef.IsReadOnly)

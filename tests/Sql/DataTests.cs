@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using Fenviria.TurboDBManaged;
+using Xunit;
+
+namespace Tests
+{
+    public class DataTests
+    {
+        [Fact]
+        public void InsertUpdateAndDeleteReportTheRowsTheyTouch()
+        {
+            using (TurboDBConnection c = TempDb.Open(TempDb.Create()))
+            {
+                DdlTests.Exec(c, "CREATE TABLE Stock (Id AutoInc, Item WChar(20), Qty Integer DEFAULT 5)");
+                Assert.Equal(1, DdlTests.Exec(c, "INSERT INTO Stock (Item, Qty) VALUES (@p0, @p1)", "apple", 1));
+                Assert.Equal(1, DdlTests.Exec(c, "INSERT INTO Stock (Item, Qty) VALUES (:p0, :p1)", "pear", 2));
+                Assert.Equal(1, DdlTests.Exec(c, "INSERT INTO Stock (Item) VALUES (@p0)", "plum"));
+                Assert.Equal(1, DdlTests.Exec(c, "INSERT INTO Stock DEFAULT VALUES"));
+                Assert.Equal(1, DdlTests.Exec(c, "INSERT INTO Stock (Item, Qty) VALUES (@p0, NULL)", "fig"));
+                Assert.Equal(2, DdlTests.Exec(c, "INSERT INTO Stock (Item, Qty) SELECT Item, Qty * 10 FROM Stock WHERE Qty < @p0", 3));
+                Assert.Equal(new[] { "1|apple|1", "2|pear|2", "3|plum|5", "4||5", "5|fig|", "6|apple|10", "7|pear|20" },
+                    DdlTests.Rows(c, "SELECT * FROM Stock ORDER BY Id"));
+
+                Assert.Equal(2, DdlTests.Exec(c, "UPDATE Stock SET Qty = Qty + @p0 WHERE Item = @p1", 100, "apple"));
+                Assert.Equal(0, DdlTests.Exec(c, "UPDATE Stock SET Qty = @p0 WHERE Item = @p1", 0, "kiwi"));
+                Assert.Equal(2, DdlTests.Exec(c, "DELETE FROM Stock WHERE Qty IS NULL OR Item IS NULL"));
+                Assert.Equal(3, DdlTests.Exec(c, "DELETE FROM Stock WHERE Qty < @p0", 100));
+                Assert.Equal(new[] { "1|apple|101", "6|apple|110" }, DdlTests.Rows(c, "SELECT * FROM Stock ORDER BY Id"));
+                Assert.Equal(2, DdlTests.Exec(c, "DELETE FROM Stock"));
+            }
+        }
+
+        [Fact]
+        public void BlobsAndMemosRoundTripThroughParametersAndTheReader()
+        {
+            string path = TempDb.Create();
+            string memo = new string('m', 70000) + "end";
+            string wide = new string('\u00f6', 50000) + "ende";
+            byte[] data = new byte[200000];
+            new Random(1).NextBytes(data);
+            using (TurboDBConnection c = TempDb.Open(path))
+            {
+                DdlTests.Exec(c, "CREATE TABLE Doc (Title WChar(20), Body LongVarChar, Wide LongVarWChar, Data LongVarBinary)");
+                DdlTests.Exec(c, "INSERT INTO Doc VALUES (@p0, @p1, @p2, @p3)", "big", memo, wide, data);
+                DdlTests.Exec(c, "INSERT INTO Doc VALUES (@p0, @p1, @p2, @p3)", "small", "short", "kurz", new byte[] { 9 });
+                using (TurboDBCommand update = DdlTests.Command(c, "UPDATE Doc SET Data = @p0, Body = @p1 WHERE Title = @p2", DBNull.Value, "changed", "small"))
+                {
+                    update.Parameters[0].DbType = System.Data.DbType.Binary;
+                    Assert.Equal(1, update.ExecuteNonQuery());
+                }
+            }
+            using (TurboDBConnection c = TempDb.Open(path))
+            using (TurboDBCommand select = DdlTests.Command(c, "SELECT Body, Wide, Data FROM Doc ORDER BY Title"))
+            using (TurboDBDataReader r = select.ExecuteReader())
+            {
+                Assert.True(r.Read());
+                Assert.Equal(memo, r.GetString(0));
+                Assert.Equal(wide, r.GetString(1));
+                Assert.Equal(data, (byte[])r.GetValue(2));
+                Assert.Equal(data.Length, r.GetBytes(2, 0, null, 0, 0));
+                byte[] part = new byte[10];
+                r.GetBytes(2, 1000, part, 0, part.Length);
+                Assert.Equal(new ArraySegment<byte>(data, 1000, 10), part);
+                Assert.True(r.Read());
+                Assert.Equal("changed", r.GetString(0));
+                Assert.Equal("kurz", r.GetString(1));
+                Assert.True(r.IsDBNull(2));
+            }
+        }
+    }
+}
