@@ -365,6 +365,10 @@ namespace Fenviria.TurboDBManaged {
 				throw new InvalidOperationException("No transaction running");
 			// Start rollback
 			transaction.StartRollback();
+			// Deleting a record moves the table's last record into its place, and undoing a
+			// deletion appends the record again. places maps the record numbers in the log to the
+			// places those records have now, per table.
+			Dictionary<string, Dictionary<int, int>> moved = new Dictionary<string, Dictionary<int, int>>();
 			for (;;) {
 				string tableName;
 				// Modifications are undone one after another until the log returns type 0; types
@@ -376,24 +380,36 @@ namespace Fenviria.TurboDBManaged {
 				byte[] origin = new byte[BaseTable.MaxRecordSize];
 				RecordBlob[] longFieldInfo = new RecordBlob[BaseTable.MaxColumnCount];
 				Table table = GetTable(tableName);
-				int recordNo;
+				Dictionary<int, int> places;
+				if (!moved.TryGetValue(tableName, out places))
+					moved.Add(tableName, places = new Dictionary<int, int>());
+				int recordNo, place;
 				switch (modType) {
 					case 1: 
 						transaction.GetAppendInfo(out recordNo, null, null);
-						// An appended record is undone by deleting it.
-						table.ReadDeleteRecord(recordNo, recordBuffer);
+						// An appended record is undone by deleting it. The last record takes its place.
+						place = PlaceOf(places, recordNo);
+						int lastRecordNo = table.RecordCount;
+						table.ReadDeleteRecord(place, recordBuffer);
+						foreach (KeyValuePair<int, int> entry in places)
+							if (entry.Value == table.RecordCount + 1) lastRecordNo = entry.Key;
+						places[lastRecordNo] = place;
+						places.Remove(recordNo);
 						break;
 					case 2:
 						transaction.GetReplaceInfo(out recordNo, recordBuffer, longFieldInfo, null, null);
 						// A replaced record is undone by writing back the old image stored in the
 						// log.
-						table.ReadReplaceRecord(recordNo, origin, recordBuffer, longFieldInfo);
+						table.ReadReplaceRecord(PlaceOf(places, recordNo), origin, recordBuffer, longFieldInfo);
 						break;
 					case 3:
 						transaction.GetDeleteInfo(out recordNo, recordBuffer, longFieldInfo);
-						// A deleted record is undone by appending it again, so it may come back
-						// under a different record number.
+						// A deleted record is undone by appending it again, so it comes back at the
+						// end, and the record that took its place keeps that place.
+						place = PlaceOf(places, recordNo);
 						table.AppendRecord(recordBuffer, longFieldInfo);
+						places[table.RecordCount] = place;
+						places[recordNo] = table.RecordCount;
 						break;
 					default:
 						throw new TurboDBException("Redo log contains invalid modification type");
@@ -403,6 +419,12 @@ namespace Fenviria.TurboDBManaged {
 			MainCatalog.CommitChanges();
             // release all client read and write locks.
             lockClient.ReleaseAllLocks();
+		}
+
+
+		private static int PlaceOf(Dictionary<int, int> places, int recordNo) {
+			int place;
+			return places.TryGetValue(recordNo, out place) ? place : recordNo;
 		}
 
 
