@@ -131,8 +131,11 @@ namespace Fenviria.TurboDBManaged
 						break;
 					}
 
-				if (constraintToDrop != null)
+				if (constraintToDrop != null) {
 					newDefinition.RemoveKey(constraintToDrop);
+					// A named key has an index of its name, which would keep the rows unique.
+					newDefinition.Indexes.Remove(newDefinition.GetIndex(constraintToDrop.Name));
+				}
 				else {
 					// drop check
 					CheckConstraint checkConstraintToDrop = null;

@@ -122,6 +122,7 @@ namespace Fenviria.TurboDBManaged
 		{
 			foreach (KeyDefinition def in keyDefinitions) {
 				Key key = new Key(def.isPrimary);
+				key.Name = def.name;
 				foreach (string columnName in def.columnNames) {
 					// Find column in table and add it to key
 					int columnIndex = columnDefinitions.FindColumnIndex(columnName);

@@ -303,6 +303,8 @@ namespace Fenviria.TurboDBManaged {
 					++charIdx;
 					for (; charIdx < commandText.Length && (commandText[charIdx] == '\r' || commandText[charIdx] == '\n' || commandText[charIdx] == '\t' || commandText[charIdx] == ' '); ++charIdx) ;
 					startLineIdx = charIdx;
+					// The loop's own step moves on to the line's first character, which is counted.
+					--charIdx;
 				} else {
 					result.column += 1;
 				}

@@ -99,13 +99,16 @@ namespace Tests
                 Exec(c, "INSERT INTO Item VALUES (@p0, @p1, @p2, @p3)", -2, 3, "b", 4);
                 Assert.Equal(new[] { "-2|3|b|4", "1|42||" }, Rows(c, "SELECT Amount, S, B, C FROM Item ORDER BY Amount"));
 
-                Exec(c, "ALTER TABLE Item ADD CONSTRAINT Small CHECK (Amount < 100), ADD UNIQUE (B)");
+                Exec(c, "ALTER TABLE Item ADD CONSTRAINT Small CHECK (Amount < 100), ADD CONSTRAINT OneB UNIQUE (B)");
                 Assert.StartsWith("Constraint 'Small' violated", Assert.ThrowsAny<TurboDBException>(() =>
                     Exec(c, "INSERT INTO Item (Amount) VALUES (@p0)", 100)).Message);
-                Assert.ThrowsAny<TurboDBException>(() => Exec(c, "INSERT INTO Item (Amount, B) VALUES (@p0, @p1)", 5, "b"));
+                Assert.StartsWith("Constraint 'OneB' violated", Assert.ThrowsAny<TurboDBException>(() =>
+                    Exec(c, "INSERT INTO Item (Amount, B) VALUES (@p0, @p1)", 5, "b")).Message);
                 // a change the rows cannot take leaves the table as it was
                 Assert.StartsWith("Cannot alter table 'Item'", Assert.ThrowsAny<TurboDBException>(() => Exec(c, "ALTER TABLE Item MODIFY Amount Char(10)")).Message);
-                Assert.Equal(new[] { "-2|3|b|4", "1|42||" }, Rows(c, "SELECT Amount, S, B, C FROM Item ORDER BY Amount"));
+                Exec(c, "ALTER TABLE Item DROP CONSTRAINT OneB");
+                Exec(c, "INSERT INTO Item (Amount, B) VALUES (@p0, @p1)", 5, "b");
+                Assert.Equal(new[] { "-2|3|b|4", "1|42||", "5||b|" }, Rows(c, "SELECT Amount, S, B, C FROM Item ORDER BY Amount"));
             }
         }
 
