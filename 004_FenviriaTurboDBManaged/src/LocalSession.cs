@@ -366,8 +366,8 @@ namespace Fenviria.TurboDBManaged {
 			// Start rollback
 			transaction.StartRollback();
 			// Deleting a record moves the table's last record into its place, and undoing a
-			// deletion appends the record again. places maps the record numbers in the log to the
-			// places those records have now, per table.
+			// deletion appends the record again. So moved maps, per table, the record numbers in
+			// the log to the places those records have now.
 			Dictionary<string, Dictionary<int, int>> moved = new Dictionary<string, Dictionary<int, int>>();
 			for (;;) {
 				string tableName;
