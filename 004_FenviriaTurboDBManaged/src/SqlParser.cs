@@ -303,6 +303,8 @@ namespace Fenviria.TurboDBManaged {
 					++charIdx;
 					for (; charIdx < commandText.Length && (commandText[charIdx] == '\r' || commandText[charIdx] == '\n' || commandText[charIdx] == '\t' || commandText[charIdx] == ' '); ++charIdx) ;
 					startLineIdx = charIdx;
+					// The loop's own step moves on to the line's first character, which is counted.
+					--charIdx;
 				} else {
 					result.column += 1;
 				}
@@ -1758,7 +1760,7 @@ namespace Fenviria.TurboDBManaged {
 			AlterTableStatement result = new AlterTableStatement(session, this.lastTokenString);
 			ReadNextToken();
 			int size = 0;
-			EncryptionAlgorithm encryptionAlgorithm = EncryptionAlgorithm.Default;
+			EncryptionAlgorithm encryptionAlgorithm = EncryptionAlgorithm.None;
 			string password = null;
 			ParseTableProperties(ref size, ref encryptionAlgorithm, ref password);
 			result.EncryptionAlgorithm = encryptionAlgorithm;

@@ -129,7 +129,7 @@ namespace Fenviria.Utilities
 			{
 				int result = CompareChars(string1[i], string2[i], caseSensitive);
 				if (result != 0)
-					return Math.Sign(result);
+					return result;
 			}
 			return string1.Length.CompareTo(string2.Length);
 		}
@@ -146,7 +146,7 @@ namespace Fenviria.Utilities
 				c1 = char.ToUpperInvariant(c1);
 				c2 = char.ToUpperInvariant(c2);
 			}
-			return c1.CompareTo(c2);
+			return Math.Sign(c1.CompareTo(c2));
 		}
 
 		/// <summary>
