@@ -103,8 +103,10 @@ namespace Fenviria.TurboDBManaged {
 			try
 			{
 				// The first Read of a result set calls MoveFirst, and later ones MoveNext; an
-				// empty set leaves position at Start.
-				if (position == Position.Start)
+				// empty set leaves position at Start. A command without result sets has no rows.
+				if (cursorIndex >= cursors.Count)
+					result = false;
+				else if (position == Position.Start)
 				{
 					// Skip empty result sets
 					result = cursors[cursorIndex].MoveFirst();

@@ -800,8 +800,9 @@ namespace Fenviria.TurboDBManaged
             if (this.IsStringType && otherDataType.IsStringType)
             {
                 // Concatenating two strings adds their maximum lengths, so a CHAR(10) plus a
-                // WCHAR(20) yields a WCHAR(30); the result is wide if either side is wide.
-                int maxLength = ((StringDomain)this).MaxLength + ((StringDomain)otherDataType).MaxLength;
+                // WCHAR(20) yields a WCHAR(30); the result is wide if either side is wide. The sum
+                // stops at int.MaxValue, the length of a string parameter.
+                int maxLength = (int)Math.Min((long)((StringDomain)this).MaxLength + ((StringDomain)otherDataType).MaxLength, int.MaxValue);
                 TurboDBType targetType = (this.baseType == TurboDBType.WideString || otherDataType.baseType == TurboDBType.WideString) ?
                     TurboDBType.WideString : TurboDBType.String;
                 return domains.GetStringDomain(targetType, maxLength,

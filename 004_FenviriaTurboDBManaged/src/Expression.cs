@@ -149,7 +149,7 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		internal bool IsColumnReference {
-			get {return IsFactor && this.GetFactor() is ColumnReference;}
+			get {return IsFactor && this.GetFactor() is ColumnReference && !this.GetFactor().Negative;}
 		}
 
 		internal bool IsLiteral {

@@ -93,9 +93,9 @@ namespace Fenviria.TurboDBManaged {
             functionInfos.AddRoutine(new AggregateInfo("StdDev", PrepStdDev, typeof(StandardAggregate),
                 0, 1, TurboDBType.Unknown));
 
-            // Max2 is its own class without a preparation function, so InitAggregationType never
-            // has to handle its name.
-            functionInfos.AddRoutine(new AggregateInfo("Max2", null, typeof(Max2ndAggregate),
+            // Max2 is its own class, so InitAggregationType never has to handle its name. PrepMinMax
+            // gives it a first result value, which Max2ndAggregate.Prepare then replaces.
+            functionInfos.AddRoutine(new AggregateInfo("Max2", PrepMinMax, typeof(Max2ndAggregate),
                 0, 1, TurboDBType.Unknown));
 
             functionInfos.EndInsert();

@@ -27,11 +27,11 @@ namespace Fenviria.TurboDBManaged {
 		}
 		
 		/// <summary>
-		/// The subquery is prepared against the secondary context only, and the primary context is
-		/// ignored. Its first output column sets this factor's type.
+		/// The subquery sees both contexts, so it may refer to columns of the outer row. Its first
+		/// output column sets this factor's type.
 		/// </summary>
 		internal override void Prepare(IFields primaryContext, IFields secondaryContext, ISessionServices sessionServices) {
-			selectExpression.Prepare(secondaryContext, null, null);
+			selectExpression.Prepare(FieldList.CreateUnion(primaryContext, secondaryContext), null, null);
 			value = selectExpression.Fields[0].Domain.GetInvertedDomain(negative).CreateDataValue();
 		}
 

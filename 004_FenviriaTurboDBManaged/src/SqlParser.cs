@@ -914,7 +914,7 @@ namespace Fenviria.TurboDBManaged {
 						this.lastTokenType = TokenType.TimeLit;
 				} else if (nDots > 1)                                                    // Date literal
 					this.lastTokenType = TokenType.DateLit;
-				else if (nDots == 1)                                                     // Float literal
+				else if (nDots == 1 || lastTokenString.IndexOfAny(new char[] { 'E', 'e' }) >= 0) // Float literal
 					this.lastTokenType = TokenType.FloatLit;
 				else                                                                     // integer literal
 					this.lastTokenType = TokenType.IntegerLit;

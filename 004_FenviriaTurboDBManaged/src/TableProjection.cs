@@ -244,7 +244,9 @@ namespace Fenviria.TurboDBManaged {
 						tableSortItems.Add(tableSortItem);
 					}
 				}
-				tableSubExpression.Prepare(parameters, searchCondition, tableSortItems);
+				// A condition on the projection's output is not handed down: it names output
+				// columns, which the tables below may use for other columns.
+				tableSubExpression.Prepare(parameters, null, tableSortItems);
 				// check whether all sortitems could be used by the table below
 				// (e.g. when that table is a union)
 				if (tableSortItems != null && tableSortItems.Count == 0) {

@@ -109,6 +109,7 @@ namespace Fenviria.TurboDBManaged
 
 			// This must run last, after the result table, index accessor and fields exist.
 			this.CreateCommonTable(false);
+			mustEnsureResultUniqueness = !IsFull;
 		}
 
 		public override void Unprepare()
@@ -213,6 +214,7 @@ namespace Fenviria.TurboDBManaged
 			}
 
 			this.CreateCommonTable(false);
+			mustEnsureResultUniqueness = !IsFull;
 		}
 
 		public override void Unprepare()

@@ -365,7 +365,8 @@ namespace Fenviria.TurboDBManaged {
 
         /// <summary>
         /// Always returns false for the full variant or when uniqueness is not enforced, so those
-        /// rows are never treated as already present.
+        /// rows are never treated as already present. Otherwise a row not yet present is recorded
+        /// in the result index, as it is about to be returned.
         /// </summary>
         protected bool FindLeftRowInResult() {
             IndexVector indexVector = (IndexVector)resultIndex.Definition;
@@ -375,7 +376,7 @@ namespace Fenviria.TurboDBManaged {
             }
             if (!IsFull && mustEnsureResultUniqueness) {
                 resultPseudoTable.CalcIndexValue(resultRow, 0, resultIndex.Index.Definition, resultIndex.WorkBuffer1);
-                return resultIndex.Tree.ContainsKey(resultIndex.WorkBuffer1);
+                return !resultIndex.Tree.InsertValue(resultIndex.WorkBuffer1);
             } else
                 return false;
         }

@@ -117,7 +117,7 @@ namespace Fenviria.Utilities
 
 		/// <summary>
 		/// Compares two texts character by character; a shorter text that is a prefix of the other
-		/// is less.
+		/// is less. Returns -1, 0 or 1, as the index trees need.
 		/// </summary>
 		public static int TdbCompareStrings(this IStringIterator string1, IStringIterator string2, bool caseSensitive)
 		{
@@ -126,9 +126,9 @@ namespace Fenviria.Utilities
 			{
 				int result = CompareChars(string1[i], string2[i], caseSensitive);
 				if (result != 0)
-					return result;
+					return Math.Sign(result);
 			}
-			return string1.Length.CompareTo(string2.Length);
+			return Math.Sign(string1.Length.CompareTo(string2.Length));
 		}
 
 		public static int TdbCompareStrings(this IStringIterator string1, string string2, bool caseSensitive)
