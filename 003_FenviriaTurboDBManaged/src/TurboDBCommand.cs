@@ -467,7 +467,10 @@ namespace Fenviria.TurboDBManaged
 		protected override void Dispose(bool disposing)
 		{
 			// Releases this command's reference to the compiled command; open readers keep theirs.
-			Unprepare();
+			// Not from the finalizer: the session's command list is not for other threads, and
+			// the session disposes the commands left when it closes.
+			if (disposing)
+				Unprepare();
 			base.Dispose(disposing);
 		}
 
