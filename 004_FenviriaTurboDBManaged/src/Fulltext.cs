@@ -425,7 +425,7 @@ namespace Fenviria.TurboDBManaged {
                 ((FullTextSearchCondition)result).AddTerm( term );
                 while( nextTerm != null ) {
                     ((FullTextSearchCondition)result).AddTerm( nextTerm );
-                    nextTerm = ParseTerm( false );
+                    nextTerm = ParseTerm( true );
                 }
             }
 

@@ -1013,6 +1013,8 @@ namespace Fenviria.TurboDBManaged
                 throw new TurboDBException( "Table '{0}' does not have a full-text index.", null, accessor.Table.Name );
             FulltextIndex fulltextIndex = (FulltextIndex)accessor.Table.CreateIndexAccessor( index );
             root.Evaluate( fulltextIndex, ref rowSet );
+            if ( fulltextContains.Negated )
+                rowSet.Invert();
             fulltextIndex.Dispose();
             accessor.SetRowSet( rowSet );
         }
