@@ -229,14 +229,13 @@ namespace Fenviria.TurboDBManaged
 
 						foreach (TurboDBParameter param in parameters)
 						{
-							// Only ':' is stripped here, unlike the Text path, so an '@' prefix
-							// stays in the argument name.
-							argName = param.ParameterName.StartsWith(":")
+							// A leading ':' or '@' is stripped, as in the Text path and at binding.
+							argName = (param.ParameterName.StartsWith(":") || param.ParameterName.StartsWith("@"))
 								? param.ParameterName.Substring(1, param.ParameterName.Length - 1) : param.ParameterName;
 							command.Parameters.AddParameter(argName, param.TurboDBType, 0, 0, param.IsNullable);
 							// Arguments are bound by position in parameter order through
 							// references to the "_Param" pseudo-table.
-							callStmt.AddArgument(Expression.CreateColumnReferenceExpression("_Param", param.ParameterName, false));
+							callStmt.AddArgument(Expression.CreateColumnReferenceExpression("_Param", argName, false));
 						}
 
 						command.Setup(null);

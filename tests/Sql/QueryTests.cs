@@ -98,7 +98,7 @@ namespace Tests
         [InlineData("SELECT FullName FROM Person WHERE Age = (SELECT Min(Age) FROM Person)", "Anna")]
         [InlineData("SELECT p.FullName FROM Person p WHERE p.Age > (SELECT Avg(q.Age) FROM Person q WHERE q.City = p.City)", "Carl")]
         [InlineData("SELECT City, Count(*), Sum(Age), Max(Age) FROM Person GROUP BY City HAVING Count(*) > 1", "Bonn,2,70,40")]
-        [InlineData("SELECT Avg(Age), Min(Age), Count(Age), Max2(Age) FROM Person", "36.6666666666667,30,3,40")]
+        [InlineData("SELECT Avg(Age), Min(Age), Count(Age), Max2(Age), Round(StdDev(Age), 3) FROM Person", "36.6666666666667,30,3,40,4.714")]
         [InlineData("SELECT FullName, Land FROM Person JOIN Town ON City = Title ORDER BY FullName", "Anna,NRW;Bert,BW;Carl,NRW")]
         [InlineData("SELECT FullName, Land FROM Person LEFT OUTER JOIN Town ON City = Title WHERE FullName = 'Dora'", "Dora,")]
         [InlineData("SELECT Title, FullName FROM Person RIGHT JOIN Town ON City = Title WHERE Land = 'RP'", "Trier,")]
