@@ -111,6 +111,9 @@ namespace Fenviria.TurboDBManaged
 
 		public void Dispose()
 		{
+			// Disposed already, e.g. by its session when that closed.
+			if (session == null)
+				return;
 			foreach (Statement statement in statements)
 				statement.Dispose();
 			if (session != null) {

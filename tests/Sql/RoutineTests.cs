@@ -83,6 +83,8 @@ END");
                 sp.Parameters["n"].Value = 3;
                 sp.ExecuteNonQuery();
                 Assert.Equal("text,1;sp,2;derived,3", QueryTests.Rows(connection, "SELECT * FROM Journal"));
+                connection.CompressDatabase();
+                sp.Dispose();
                 TempDb.Execute(connection, "DROP PROCEDURE AddLog");
                 Assert.Throws<TurboDBUnexpectedTokenError>(() => TempDb.Execute(connection, "CALL AddLog('x', 1)"));
             }
