@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Xml;
 using TurboDBPilot;
 using Xunit;
@@ -56,6 +57,30 @@ namespace Tests
         {
             Exception e = Assert.Throws<Exception>(() => Load("<turboDBDirectory><database name=\"Sales\" datasource=\"Sales.dat\"><tables /></database></turboDBDirectory>"));
             Assert.Equal("database tag requires children tables and commands.", e.Message);
+        }
+
+        [Fact]
+        public void StartAddsANewDataSourceOnce()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, directoryXml);
+            try
+            {
+                Func<string[], object> main = args => typeof(DatabaseDirectory).Assembly.EntryPoint.Invoke(null, new object[] { args });
+                string dataSource = Path.Combine(Path.GetTempPath(), "Orders.dat");
+                Assert.Equal(0, main(new[] { file, dataSource }));
+                Assert.Equal(0, main(new[] { file, dataSource.ToUpperInvariant(), "Other" }));
+                XmlDocument xml = new XmlDocument();
+                xml.Load(file);
+                DatabaseDirectory directory = new DatabaseDirectory(xml);
+                Assert.Equal(3, directory.databases.Count);
+                Assert.Equal("Orders", directory.databases[2].Name);
+                Assert.Equal(dataSource, directory.databases[2].dataSource);
+            }
+            finally
+            {
+                File.Delete(file);
+            }
         }
     }
 }
