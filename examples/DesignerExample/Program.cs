@@ -3,11 +3,16 @@
 // names in the provider's [Designer] attributes (the adapter's designer opens its wizard at once).
 // Then every designer verb is invoked and every [Editor] opened. Each dialog is closed after a few
 // seconds, so that the program also runs where nobody sits at the screen (xvfb-run).
+// The surface serves EnvDTE.DTE from the stand-in of Visual Studio's project (stubs/EnvDTE.FolderProject)
+// for the project folder given on the command line, so "Generate Dataset..." opens its dialog; the
+// project's items are printed at the end.
 using System;
 using System.ComponentModel;
 using System.ComponentModel.Design;
 using System.Drawing.Design;
+using System.IO;
 using System.Windows.Forms;
+using EnvDTE.FolderProject;
 using Fenviria.TurboDBManaged;
 
 namespace DesignerExample
@@ -19,7 +24,7 @@ namespace DesignerExample
         static int ticks;
 
         [STAThread]
-        static void Main()
+        static void Main(string[] args)
         {
             Timer closer = new Timer();
             closer.Interval = 500;
@@ -29,6 +34,10 @@ namespace DesignerExample
             DesignSurface surface = new DesignSurface();
             surface.BeginLoad(typeof(Form));
             host = (IDesignerHost)surface.GetService(typeof(IDesignerHost));
+            string folder = args.Length > 0 ? args[0] : Path.Combine(Path.GetTempPath(), "DesignerExampleProject");
+            Directory.CreateDirectory(folder);
+            FolderProject project = new FolderProject(folder);
+            host.AddService(typeof(EnvDTE.DTE), project.Dte);
 
             Console.WriteLine("adding a connection, a command and a data adapter to the form");
             IComponent[] components = {
@@ -52,6 +61,10 @@ namespace DesignerExample
             Edit(command, "CommandText");
             Edit(components[0], "ConnectionString");
             surface.Dispose();
+
+            Console.WriteLine("items of project {0} ({1})", project.Name, project.Folder);
+            foreach (FolderProject.Item item in project.Items)
+                Console.WriteLine("  {0} (CustomTool {1})", item.FileName, item.CustomTool);
         }
 
         // Opens the editor of a component (property null) or of one of its properties, as the

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
+using EnvDTE.FolderProject;
 using Fenviria.TurboDBManaged;
 using Fenviria.TurboDBManaged.DataAdapter;
 using FenviRia.TurboDB.Design.Dialogs;
@@ -199,6 +200,62 @@ namespace Tests
                 surface.Invoke(adapter, "Generate Dataset...");
 
             Assert.Equal("This wizard is available in the 'Microsoft Visual Studio' IDE only.", message);
+        }
+
+        // A project folder named Tests, served to the surface as Visual Studio's DTE, so that the
+        // DataSets of this assembly (namespace Tests) count as the project's.
+        private FolderProject Project()
+        {
+            string folder = Path.Combine(Path.GetDirectoryName(TempDb.NewPath()), "Tests");
+            Directory.CreateDirectory(folder);
+            FolderProject project = new FolderProject(folder);
+            surface.Host.AddService(typeof(EnvDTE.DTE), project.Dte);
+            return project;
+        }
+
+        private class OrdersSet : DataSet
+        {
+        }
+
+        [Fact]
+        public void GenerateDatasetWritesTheSchemaIntoTheProject()
+        {
+            FolderProject project = Project();
+            TurboDBConnection connection = Database();
+            TurboDBDataAdapter adapter = CancelledAdapter();
+            adapter.SelectCommand = new TurboDBCommand("SELECT Id, FullName FROM Person", connection);
+            using (new Answer<TurboDBGenerateDataSetDialog>(dlg =>
+            {
+                Find<TextBox>(dlg, "NewBox").Text = "PersonSet";
+                Find<CheckBox>(dlg, "AddBox").Checked = false;
+                Find<Button>(dlg, "OkBtn").PerformClick();
+            }))
+                surface.Invoke(adapter, "Generate Dataset...");
+
+            DataSet generated = new DataSet();
+            generated.ReadXmlSchema(Path.Combine(project.Folder, "PersonSet.xsd"));
+            Assert.Equal("PersonSet", generated.DataSetName);
+            Assert.Equal(new[] { "Id", "FullName" }, generated.Tables["Table"].Columns.Cast<DataColumn>().Select(column => column.ColumnName));
+            FolderProject.Item item = project.Items.Single();
+            Assert.Equal(Path.Combine(project.Folder, "PersonSet.xsd"), new FileInfo(item.FileName).FullName);
+            Assert.Equal("MSDataSetGenerator", item.CustomTool);
+        }
+
+        [Fact]
+        public void GenerateDatasetOffersTheProjectsDataSetWithItsSchema()
+        {
+            FolderProject project = Project();
+            new DataSet("OrdersSet").WriteXmlSchema(Path.Combine(project.Folder, "OrdersSet.xsd"));
+            TurboDBDataAdapter adapter = CancelledAdapter();
+            using (new Answer<TurboDBGenerateDataSetDialog>(dlg =>
+            {
+                Assert.True(Find<RadioButton>(dlg, "ExistingRadio").Checked);
+                Assert.Equal(new object[] { "OrdersSet" }, Find<ComboBox>(dlg, "ExistingBox").Items.Cast<object>());
+                Find<Button>(dlg, "CancelBtn").PerformClick();
+            }))
+                surface.Invoke(adapter, "Generate Dataset...");
+
+            Assert.Empty(project.Items);
         }
 
         [Fact]
