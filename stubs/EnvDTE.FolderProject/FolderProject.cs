@@ -4,7 +4,6 @@
 // <folder>/<name>.csproj and its default namespace is its name. ProjectItems.AddFromFile records the
 // file as an item whose CustomTool property can be set; Visual Studio's custom tools don't run.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 
