@@ -568,7 +568,7 @@ namespace Fenviria.TurboDBManaged {
 				cnt++;
 				char_offset++;
 				// Have to get next page?
-				if (char_offset >= nextLen) {
+				if (!exit && char_offset >= nextLen) {
 					// Get next page of the memo
 					int nextNo = GetNextPageNo(currWork);
 					currWork = LoadWorkPage(nextNo);

@@ -57,7 +57,7 @@ namespace Fenviria.TurboDBManaged {
 				readLen++;
 				// With 256-byte pages each page holds 252 characters, and the next page is
 				// followed on the 253rd.
-				if ( arrayOffset >= readMax ) {
+				if ( !quitReading && arrayOffset >= readMax ) {
 					int nextPageNo = GetNextPageNo( page );
 					page = LoadWorkPage( nextPageNo );
 					arrayOffset = 0;
