@@ -335,7 +335,7 @@ namespace Fenviria.TurboDBManaged
                 return "NULL";
             if (obj is string)
                 return "'" + ((string)obj).Replace("'", "''") + "'";
-            return obj.ToString();
+            return Convert.ToString(obj, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
