@@ -24,9 +24,11 @@ namespace Fenviria.Utilities {
 		/// Closes the logging file and disposes all resources.
 		/// </summary>
 		internal void Close() {
-			if (this.logWriter != null) {
-				this.logWriter.Close();
-				this.logWriter = null;
+			lock (logFileLock) {
+				if (this.logWriter != null) {
+					this.logWriter.Close();
+					this.logWriter = null;
+				}
 			}
 		}
 
@@ -154,10 +156,12 @@ namespace Fenviria.Utilities {
 				}
 			}
 			// perform logging
-			if (logWriter != null) {
-				// Each line carries a millisecond timestamp, the managed thread id padded to 4,
-				// the category and the text.
-				logWriter.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} {1,4} {2:-4} {3}", DateTime.Now, System.Threading.Thread.CurrentThread.ManagedThreadId, category, text);
+			lock (logFileLock) {
+				if (logWriter != null) {
+					// Each line carries a millisecond timestamp, the managed thread id padded to 4,
+					// the category and the text.
+					logWriter.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} {1,4} {2:-4} {3}", DateTime.Now, System.Threading.Thread.CurrentThread.ManagedThreadId, category, text);
+				}
 			}
 		}
 
