@@ -8,7 +8,7 @@ namespace Fenviria.TurboDBManaged {
 
 
 		internal string Text {
-			set { this.text = value; }
+			set { this.text = value; this.position = 0; }
 		}
 
 
@@ -59,9 +59,9 @@ namespace Fenviria.TurboDBManaged {
 				((FullTextSearchCondition)result).AddTerm(atom);
 				while (term != null) {
 					((FullTextSearchCondition)result).AddTerm(term);
-					// Only the second term may carry '-'; later terms are parsed with exclusion
-					// off.
-					term = ParseTerm(false);
+					// Every term after the first may carry '-'; later terms are parsed with
+					// exclusion on.
+					term = ParseTerm(true);
 				}
 			}
 			return result;
