@@ -132,6 +132,7 @@ namespace Fenviria.TurboDBManaged
 
             // Release main catalog
             Database.TheDatabase.CloseCatalog(mainCatalog.Name);
+            this.mainCatalog = null;
         }
 
         internal bool IsOpen()
@@ -229,6 +230,7 @@ namespace Fenviria.TurboDBManaged
 			catch (Exception)
 			{
 				File.Delete(newDatabaseFileName);
+				throw;
 			}
 			finally
 			{
@@ -309,7 +311,6 @@ namespace Fenviria.TurboDBManaged
 				keyDefinitions, 
 				constraints, 
 				foreignKeys);
-			this.password = password;
 		}
 
 
