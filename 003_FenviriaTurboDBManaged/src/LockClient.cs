@@ -79,7 +79,8 @@ namespace Fenviria.TurboDBManaged
 				throw new InvalidOperationException("Cannot clear lock requests in active state.");
 			for (int i = 0; i < lockRequests.Count; i++) {
 				lockRequests[i].type = LockType.None;
-				lockEvents[i].Reset();
+				if (i < lockEvents.Length)
+					lockEvents[i].Reset();
 			}
 		}
 
@@ -311,8 +312,8 @@ namespace Fenviria.TurboDBManaged
 					} else {
 						if (lockRequests[pos].writeLocks <= 0) {
 							lockRequests[pos].locker.ReleaseRead(this);
-							lockRequests[pos].readLocks = 0;
 						}
+						lockRequests[pos].readLocks = 0;
 					}
 					break;
 			}
