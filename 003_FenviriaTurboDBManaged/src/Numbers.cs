@@ -3,9 +3,9 @@ using System;
 namespace Fenviria.TurboDBManaged {
 	internal class Numbers {
 		public static Int64 MakeInt64(int lowInt32, int highInt32) {
-			Int64 result = lowInt32;
-			// The low value is sign-extended first, so a negative low int sets all the high bits
-			// before the OR. MakeInt64(-1, 5) gives -1, not 0x5FFFFFFFF.
+			Int64 result = (uint)lowInt32;
+			// The low value is zero-extended first, so a negative low int leaves the high bits clear
+			// before the OR. MakeInt64(-1, 5) gives 0x5FFFFFFFF.
 			result |= (Int64)highInt32 << 32;
 			return result;
 		}
