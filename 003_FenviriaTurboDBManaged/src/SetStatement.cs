@@ -24,7 +24,7 @@ namespace Fenviria.TurboDBManaged {
          expression.Prepare(null, variables, session);
          // Type compatibility is checked once, at setup, against the prepared expression's domain,
          // so DoExecute does no checking of its own.
-         if (!variable.Domain.CanConvertTo(expression.Value.Domain))
+         if (!expression.Value.Domain.CanConvertTo(variable.Domain))
             throw new TurboDBTypeMismatchException(variable.Domain, expression.Value.Domain);
       }
 
