@@ -199,8 +199,8 @@ namespace Fenviria.TurboDBManaged
 				int numBytesForTile = count - done;
 				// Each iteration copies at most up to the end of the current page. A range that
 				// crosses a page boundary continues on the next page's tile.
-				if (tileOffset + numBytesForTile > this.PageSize)
-					numBytesForTile = this.PageSize - tileOffset;
+				if ((int)(index % this.PageSize) + numBytesForTile > this.PageSize)
+					numBytesForTile = this.PageSize - (int)(index % this.PageSize);
 				// Copy data to target
 				Buffers.GetBytes(tile.Data, tileOffset, data, done, numBytesForTile);
 
@@ -226,8 +226,8 @@ namespace Fenviria.TurboDBManaged
 
 				int tileOffset = (this.CalcTileOffsetForPageNo((int)(index / this.PageSize)) + (int)(index % this.PageSize));
 				int numBytesForTile = count - done;
-				if (tileOffset + numBytesForTile > this.PageSize)
-					numBytesForTile = this.PageSize - tileOffset;
+				if ((int)(index % this.PageSize) + numBytesForTile > this.PageSize)
+					numBytesForTile = this.PageSize - (int)(index % this.PageSize);
 				Buffers.SetBytes(tile.Data, tileOffset, data, done, numBytesForTile);
 				tile.Modified = true;
 

@@ -109,8 +109,8 @@ namespace Fenviria.TurboDBManaged
 				int tileOffset = CalcTileOffsetForPageNo((int)(index/PageSize)) + (int)(index%PageSize);
 
 				int cnt = count - p;
-				if (tileOffset+cnt > PageSize)
-					cnt = PageSize - tileOffset;
+				if ((int)(index%PageSize)+cnt > PageSize)
+					cnt = PageSize - (int)(index%PageSize);
 				
                 tile.Data.GetBytes(tileOffset, data, p, cnt);
 
@@ -135,8 +135,8 @@ namespace Fenviria.TurboDBManaged
 				int tileOffset = CalcTileOffsetForPageNo((int)(index/PageSize))+(int)(index%PageSize);
 
 				int cnt = count - p;
-				if (tileOffset+cnt > PageSize)
-					cnt = PageSize - tileOffset;
+				if ((int)(index%PageSize)+cnt > PageSize)
+					cnt = PageSize - (int)(index%PageSize);
 
                 tile.Data.SetBytes(tileOffset, data, p, cnt);
 
