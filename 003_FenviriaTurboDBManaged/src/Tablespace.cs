@@ -103,9 +103,8 @@ namespace Fenviria.TurboDBManaged {
             this.inMemory = inMemory;
 
             tiles = new Dictionary<long, Tile>();
-            // There is one queue per power-of-two bucket of multi. The bucket index is the bit
-            // length of multi minus one, so multi 1 goes to 0, multi 2 or 3 to 1, and multi 4 to 7
-            // to 2.
+            // There is one queue per multi. The queue index is multi minus one, so multi 1 goes
+            // to 0, multi 2 to 1 and multi 3 to 2.
             unusedTiles = new Queue<Tile>[32];
             temporaryTiles = new List<Tile>(1000);
 
@@ -182,14 +181,14 @@ namespace Fenviria.TurboDBManaged {
         }
 
         /// <summary>
-        /// A page larger than a tile spans pageSize / tileSize consecutive tiles, and the division
-        /// truncates. A 20000-byte page on 8192-byte tiles gives 2 tiles.
+        /// A page larger than a tile spans pageSize / tileSize consecutive tiles, rounded up. A
+        /// 20000-byte page on 8192-byte tiles gives 3 tiles.
         /// </summary>
         internal short TileMulti(int pageSize) {
             if(pageSize <= tileSize)
                 return 1;
             else 
-                return (short) (pageSize / tileSize);
+                return (short) ((pageSize + tileSize - 1) / tileSize);
         }
 
         internal Storage GetStorage(string name, Encryption encryption) {
@@ -366,7 +365,7 @@ namespace Fenviria.TurboDBManaged {
                 // Removal happens in a second pass because the dictionary cannot be changed while
                 // it is being enumerated.
                 foreach(Tile tile in temporaryTiles) {
-                    tile.Unchain();
+                    Unchain(tile);
                     tiles.Remove(CalcTileKey(tile));
                     tile.Reset();
                     ReturnTile(tile);
@@ -383,7 +382,7 @@ namespace Fenviria.TurboDBManaged {
                 }
 
                 foreach(Tile tile in temporaryTiles) {
-                    tile.Unchain();
+                    Unchain(tile);
                     tiles.Remove(CalcTileKey(tile));
 
                     // Locked tiles leave the cache but are not reset or reused while their holders
@@ -477,6 +476,7 @@ namespace Fenviria.TurboDBManaged {
                     else {
                         lastUsedTile.prior = tile;
                         tile.next = lastUsedTile;
+                        lastUsedTile = tile;
                     }
                 }
 
@@ -674,23 +674,26 @@ namespace Fenviria.TurboDBManaged {
                 // pull a page out from under its user.
                 if(tile.Locks <= 0 && !tile.Modified) {
                     tiles.Remove(CalcTileKey(tile));
+                    Tile next = tile.prior;
+                    Unchain(tile);
                     tile.Reset();
                     ReturnTile(tile);
-                    Tile next = tile.prior;
-                    tile.Unchain();
                     tile = next;
-                    // count is incremented here, not decremented, after each eviction.
-                    count++;
+                    count--;
                 }
                 else
                     tile = tile.prior;
             }
         }
 
+        void Unchain(Tile tile) {
+            if(object.ReferenceEquals(tile, lastUsedTile))
+                lastUsedTile = tile.next;
+            tile.Unchain();
+        }
+
         Tile GetUnusedTile(short multi) {
-            int unusedTileIdx = -1;
-            for(short m = multi; m > 0; m >>= 1)
-                unusedTileIdx++;
+            int unusedTileIdx = multi - 1;
 
             if(unusedTiles[unusedTileIdx] == null)
                 unusedTiles[unusedTileIdx] = new Queue<Tile>();
@@ -699,15 +702,15 @@ namespace Fenviria.TurboDBManaged {
             // memory limit is reached. Otherwise a new tile is allocated.
             if(unusedTiles[unusedTileIdx].Count <= 0 && memorySize >= memoryLimit)
                 Shrink();
-            if(unusedTiles[unusedTileIdx].Count <= 0)
+            if(unusedTiles[unusedTileIdx].Count <= 0) {
                 unusedTiles[unusedTileIdx].Enqueue(new Tile(tileSize, multi));
+                memorySize += (long) multi * tileSize;
+            }
             return unusedTiles[unusedTileIdx].Dequeue();
         }
 
         void ReturnTile(Tile tile) {
-            int unusedTileIdx = -1;
-            for(short m = tile.multi; m > 0; m >>= 1)
-                unusedTileIdx++;
+            int unusedTileIdx = tile.multi - 1;
             unusedTiles[unusedTileIdx].Enqueue(tile);
         }
 
@@ -743,7 +746,7 @@ namespace Fenviria.TurboDBManaged {
                 }
             }
             foreach(Tile tile in temporaryTiles) {
-                tile.Unchain();
+                Unchain(tile);
                 tiles.Remove(CalcTileKey(firstTileNo, tile.tileIdx));
                 if(tile.Locks <= 0) {
                     tile.Reset();
