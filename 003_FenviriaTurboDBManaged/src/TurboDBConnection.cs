@@ -1956,11 +1956,10 @@ namespace Fenviria.TurboDBManaged
             {
                 try
                 {
-                    // The session comes from the process-wide pool. It is always requested with
-                    // the third and fourth arguments false, whatever this connection's ReadOnly
-                    // and Exclusive settings are.
+                    // The session comes from the process-wide pool. It is requested with this
+                    // connection's ReadOnly and Exclusive settings.
                     session = (LocalSession)ConnectionPool.TheConnectionPool.Connect(
-                        databaseName, password, false, false,
+                        databaseName, password, readOnly, exclusive,
                         cacheSizeMB, timeOut);
                     session.TemporaryDirectory = temporaryDirectory;
                     // After a successful open, the stored encryption type is replaced by the one
