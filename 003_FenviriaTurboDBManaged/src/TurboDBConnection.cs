@@ -391,7 +391,7 @@ namespace Fenviria.TurboDBManaged
                             DBNull.Value,           // table_schema
                             name,                   // table_name
                             row["ColumnName"],      // column_name
-                            row["ColumnOrdinal"],   // ordinal_position
+                            (int)row["ColumnOrdinal"] + 1,   // ordinal_position
                             DBNull.Value,           // column_default
                             row["AllowDBNull"],     // is_nullable
                             ((TurboDBType)row["ProviderType"]).ToString(),  // data_type
@@ -1250,7 +1250,7 @@ namespace Fenviria.TurboDBManaged
                             DBNull.Value,           // table_schema
                             r.name,                 // routine_name
                             row["ColumnName"],      // column_name
-                            row["ColumnOrdinal"],   // ordinal_position
+                            (int)row["ColumnOrdinal"] + 1,   // ordinal_position
                             DBNull.Value,           // column_default
                             row["AllowDBNull"],     // is_nullable
                             ((TurboDBType)row["ProviderType"]).ToString(),  // data_type

@@ -270,8 +270,8 @@ namespace Fenviria.TurboDBManaged {
 				rowData = new object[19];
 				rowData[0] = field.Name;			// row[SchemaTableColumn.ColumnName] - Is "" if no column name could be retrieved
 
-				// ColumnOrdinal is one-based here; the first column reports 1.
-				rowData[1] = i + 1;		// row[SchemaTableColumn.ColumnOrdinal]
+				// ColumnOrdinal is zero-based here; the first column reports 0.
+				rowData[1] = i;		// row[SchemaTableColumn.ColumnOrdinal]
 				
 				switch (field.Domain.BaseType)
 				{
@@ -457,13 +457,12 @@ namespace Fenviria.TurboDBManaged {
 			}
 			else 
 			{
-				// The copy is trimmed to the end of the data; the return is the bytes remaining
-				// from fieldOffset, not the count copied.
+				// The copy is trimmed to the end of the data; the return is the count copied.
 				if (fieldOffset + length >= blobLength)
 					length = (int)(blobLength - fieldOffset);
 				Array.Copy(blob.Data, 2 + fieldOffset, buffer, bufferOffset, length);
-				// Return the number of bytes read (max. size - fieldOffset)
-				bytesToCopy = blobLength - fieldOffset;
+				// Return the number of bytes read
+				bytesToCopy = length;
 			}
 
 			return bytesToCopy;
@@ -509,8 +508,9 @@ namespace Fenviria.TurboDBManaged {
 					case TurboDBType.Blob:
 						// The array size uses the full length minus the two-byte prefix, matching
 						// GetBytes.
-						result = new byte[cursors[cursorIndex].Fields[i].GetBits(false).Length - 2];
-						GetBytes(i, 0, (byte[])result, 0, cursors[cursorIndex].Fields[i].GetBits(false).Length - 2);
+						long blobSize = GetBytes(i, 0, null, 0, 0);
+						result = new byte[blobSize];
+						if (blobSize > 0) GetBytes(i, 0, (byte[])result, 0, (int)blobSize);
 						break;
 					case TurboDBType.Boolean:
 						result = cursors[cursorIndex].Fields[i].GetLong(false) != 0;
@@ -709,10 +709,10 @@ namespace Fenviria.TurboDBManaged {
 				if (fieldOffset + length >= sLength)
 					length = (int)(sLength - fieldOffset);
 				// Like GetBytes, the copy is trimmed to the string end and the return is the
-				// characters remaining past fieldOffset.
+				// characters copied.
 				s.CopyTo((int)fieldOffset, buffer, bufferOffset, length);
-				// Return the number of characters read (max. size - fieldOffset)
-				bytesToCopy = sLength - fieldOffset;
+				// Return the number of characters read
+				bytesToCopy = length;
 			}
 
 			return bytesToCopy;
