@@ -38,8 +38,8 @@ namespace Fenviria.TurboDBManaged {
 
 		/// <summary>
 		/// The copy keeps the position and index choice but gets fresh, empty buffers for the
-		/// record and index bounds, so it rereads the record on first access. The index accessor
-		/// itself is shared with the source.
+		/// record and copies of the index bounds, so it rereads the record on first access. The
+		/// index accessor itself is shared with the source.
 		/// </summary>
 		internal Accessor(Accessor source) {
 			this.table = source.table;
@@ -47,6 +47,7 @@ namespace Fenviria.TurboDBManaged {
 			this.name = source.name;
 			this.encryption = table.CreateEncryption();
 			this.currentRecord = new byte[Table.RecordSize];
+			currentLongValues = new RecordBlob[Table.ColumnCount];
 			savedRecord = new byte[Table.RecordSize];
 			// private members
 			currentRecordNo = source.currentRecordNo;
@@ -55,9 +56,9 @@ namespace Fenviria.TurboDBManaged {
 			if (source.indexAccessor != null)
 				this.indexValue = new byte[indexAccessor.ValueSize];
 			if (source.lowerIndexValue != null)
-				this.lowerIndexValue = new byte[source.lowerIndexValue.Length];
+				this.lowerIndexValue = (byte[])source.lowerIndexValue.Clone();
 			if (source.upperIndexValue != null)
-				this.upperIndexValue = new byte[source.upperIndexValue.Length];
+				this.upperIndexValue = (byte[])source.upperIndexValue.Clone();
 			if (source.filter != null)
 				this.filter = source.filter.Clone();
 			if (source.rowSet != null)
@@ -154,6 +155,8 @@ namespace Fenviria.TurboDBManaged {
 		internal void SetFilter(SearchCondition searchCondition) {
 			if (searchCondition == null) {
 				this.filter = null;
+				lowerIndexValue = null;
+				upperIndexValue = null;
 			} else {
 				IndexScoreVisitor mainScoreVisitor = null;
 				if (indexAccessor == null) {
@@ -337,7 +340,7 @@ namespace Fenviria.TurboDBManaged {
 
 
 		internal void CancelEdit() {
-			recBufUpdated = false;
+			InvalidateRecBuf();
 		}
 
 		/// <summary>
@@ -886,7 +889,11 @@ namespace Fenviria.TurboDBManaged {
 			} else {
 				if (upperIndexValue != null) {
 					found = indexAccessor.Tree.FindValue(upperIndexValue, indexValue);
-					if (found) found = (Table.CompareIndexValues(indexValue, 0, upperIndexValue, 0, indexAccessor) <= 0);
+					if (!found)
+						found = indexAccessor.Tree.FindLastValue(indexValue);
+					else if (Table.CompareIndexValues(indexValue, 0, upperIndexValue, 0, indexAccessor.Definition) > 0)
+						found = indexAccessor.Tree.FindPriorValue(indexValue, indexValue);
+					if (found) found = (Table.CompareIndexValues(indexValue, 0, upperIndexValue, 0, indexAccessor.Definition) <= 0);
 				} else 
 					found = indexAccessor.Tree.FindLastValue(indexValue);
 				if (found) currentRecordNo = Buffers.GetInt32(indexValue, 0);
