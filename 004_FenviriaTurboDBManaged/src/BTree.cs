@@ -233,8 +233,11 @@ namespace Fenviria.TurboDBManaged {
 			bool found = false;
 			if (TreeHeight > 0) {
 				short height, itemIdx;
-				FindItem(val, out height, out itemIdx);			
-				found = FindNextItem(ref height, ref itemIdx);
+				bool exact = FindItem(val, out height, out itemIdx);			
+				if (!exact && itemIdx < GetItemCount(pages[height - 1]))
+					found = true;
+				else
+					found = FindNextItem(ref height, ref itemIdx);
 				if (found) 
 					GetValue(pages[height - 1], itemIdx, nextVal);
 			}
@@ -326,7 +329,7 @@ namespace Fenviria.TurboDBManaged {
 					short height, itemIdx;
 					bool result = FindItem(val, out height, out itemIdx);
 					//The current value in 'val', 'height' and 'itemIdx' is <= 'val'
-					if (!result && itemIdx < GetItemCount(pages[height - 1])) {	
+					if (!result && (itemIdx < GetItemCount(pages[height - 1]) || FindNextItem(ref height, ref itemIdx))) {	
 						//But if current value is less than 'val', load the next value
 						Buffers.SetInt32(val, 0,
 						Buffers.GetInt32(pages[height - 1].Data, pages[height - 1].TileOffset + dataOffset + pageRefSize + itemIdx * itemSize));
@@ -353,17 +356,20 @@ namespace Fenviria.TurboDBManaged {
 		override internal bool ContainsKey(byte[] val) {	
 			bool found = false;	
 			if (TreeHeight > 0) {
-				// This overwrites the first four bytes of the caller's val with zero and does not
+				// This overwrites the first four bytes of the caller's val and does not
 				// restore them.
 				Buffers.SetInt32(val, 0, 0);
 				short height, itemIdx;
 				found = FindItem(val, out height, out itemIdx);
-				if (found)
+				if (!found && (itemIdx < GetItemCount(pages[height - 1]) || FindNextItem(ref height, ref itemIdx))) {
+					Buffers.SetInt32(val, 0,
+						Buffers.GetInt32(pages[height - 1].Data, pages[height - 1].TileOffset + dataOffset + pageRefSize + itemIdx * itemSize));
 					if (compareHandler(pages[height - 1].Data, 
 							pages[height - 1].TileOffset + dataOffset + pageRefSize + itemIdx * itemSize, 
 							val, 0, 
-							compareParameter) != 0)
-						found = false;
+							compareParameter) == 0)
+						found = true;
+				}
 			}
 			return found;			
 		}
@@ -386,7 +392,7 @@ namespace Fenviria.TurboDBManaged {
 		override internal bool DeleteValue(byte[] val) {
 			bool done = false;
 			short height, itemIdx;
-			if (FindItem(val, out height, out itemIdx)) {
+			if (TreeHeight > 0 && FindItem(val, out height, out itemIdx)) {
 				done = DeleteItem(pages[height - 1], val, 0, height);
 			}
 			return done;			
