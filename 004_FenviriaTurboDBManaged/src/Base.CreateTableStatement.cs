@@ -120,6 +120,7 @@ namespace Fenviria.TurboDBManaged
 		/// </summary>
 		internal override int DoExecute()
 		{
+			keys = new KeyDefinitionList(10);
 			foreach (KeyDefinition def in keyDefinitions) {
 				Key key = new Key(def.isPrimary);
 				key.Name = def.name;
