@@ -45,10 +45,11 @@ namespace Fenviria.TurboDBManaged
 				foreach (Index index in table.Indexes) {
 					try {
 						table.EnsureIndexOpen(index);
-						table.RebuildIndex(index);
 					} catch (TurboDBException) {
 						// Ignore indices which cannot be opened.
+						continue;
 					}
+					table.RebuildIndex(index);
 				}
 			} else {
 				// Find the wanted index.
