@@ -18,8 +18,8 @@ namespace Fenviria.TurboDBManaged {
       this.name = Path.GetFileNameWithoutExtension(name);
       this.temporary = temporary;
       capacity = 100000;
-      headerPage = new PageSite(storage);
-      workPage = new PageSite(storage);
+      headerPage = null;
+      workPage = null;
     }
 
     internal bool Temporary {
@@ -239,15 +239,20 @@ namespace Fenviria.TurboDBManaged {
           ++cntr;
           // read next value
           if (!idxAccessor.Tree.FindNextValue(idxAccessor.WorkBuffer1, idxAccessor.WorkBuffer2)) { break; }
-          if (CompareIndexValues(idxAccessor.WorkBuffer1, 0, idxAccessor.WorkBuffer2, 0, idxAccessor.Definition) > 0) {
+          int cmp1 = CompareIndexValues(idxAccessor.WorkBuffer1, 0, idxAccessor.WorkBuffer2, 0, idxAccessor.Definition);
+          if (idxAccessor.Index.IsUnique && CompareIndexKeys(idxAccessor.WorkBuffer1, 0, idxAccessor.WorkBuffer2, 0, idxAccessor.Definition) == 0) {
+            throw new TurboDBException("Unique index '{0}' contains equal items. Update the index. If the problem persists, there are duplicate rows in the table, which must not be there.", null, idxAccessor.Index.Name);
+          }
+          if (cmp1 > 0) {
             throw new TurboDBException("Index items sorted in wrong order.");
           }
           ++cntr;
           // read next value
           if (!idxAccessor.Tree.FindNextValue(idxAccessor.WorkBuffer2, idxAccessor.WorkBuffer1)) { break; }
           int cmp = CompareIndexValues(idxAccessor.WorkBuffer2, 0, idxAccessor.WorkBuffer1, 0, idxAccessor.Definition);
-          if ((idxAccessor.Index.IsUnique && cmp == 0) || cmp > 0) {
-            if (idxAccessor.Index.IsUnique && cmp == 0) {
+          bool same = CompareIndexKeys(idxAccessor.WorkBuffer2, 0, idxAccessor.WorkBuffer1, 0, idxAccessor.Definition) == 0;
+          if ((idxAccessor.Index.IsUnique && same) || cmp > 0) {
+            if (idxAccessor.Index.IsUnique && same) {
               throw new TurboDBException("Unique index '{0}' contains equal items. Update the index. If the problem persists, there are duplicate rows in the table, which must not be there.", null, idxAccessor.Index.Name);
             } else if (cmp > 0) {
               throw new TurboDBException("Items in index '{0}' are not sorted correctly. Update the index.", null, idxAccessor.Index.Name);
@@ -697,8 +702,8 @@ namespace Fenviria.TurboDBManaged {
       else {
         // Records are numbered from 1 to RecordCount inclusive.
         for (int recNo = 1; recNo <= RecordCount; recNo++) {
-          ReadRecord(recNo, data, encryption);
-          if (encryption != null) { encryption.Decrypt(recBuffer, 0, RecordSize); }
+          ReadRecord(recNo, data, null);
+          if (encryption != null) { encryption.Decrypt(data, 0, RecordSize); }
           CalcIndexValue(data, recNo, index.Definition, idxAccessor.WorkBuffer1);
 
           idxAccessor.Tree.InsertValue(idxAccessor.WorkBuffer1);
@@ -1779,7 +1784,7 @@ namespace Fenviria.TurboDBManaged {
     protected void CreateIndexStorage(Index index) {
       string indexName = CalcIndexFileName(index);
       storage.Tablespace.CreateStorage(indexName, index.PageSize);
-      Storage indexStorage = storage.Tablespace.GetStorage(indexName, CreateEncryption(), index.InMemory);
+      Storage indexStorage = storage.Tablespace.GetStorage(indexName, null, index.InMemory);
       try {
         index.NewFile(indexStorage);
         WriteIndexes();
