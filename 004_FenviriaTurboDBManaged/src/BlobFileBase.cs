@@ -159,7 +159,10 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		internal void RevertChanges() {
+			this.workPage.UnloadPage();
+			this.headerPage.UnloadPage();
 			this.storage.DiscardChanges();
+			ReadHeader();
 		}
 
 		/// <summary>
