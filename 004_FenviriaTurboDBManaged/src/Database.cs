@@ -90,6 +90,8 @@ namespace Fenviria.TurboDBManaged
 			// to the file between its creation and its initialisation.
 			lock(catalogs)
 			{
+				if (string.IsNullOrEmpty(Path.GetExtension(fileName)))
+					fileName = Path.ChangeExtension(fileName, DefaultDatabaseExtension);
 				pageManager.CreateTablespace(fileName);
 				// Open catalog in a way the connection can be closed completely and
 				// the resulting catalog instance can be disposed. Preconditions are that
@@ -146,7 +148,8 @@ namespace Fenviria.TurboDBManaged
 					}
                     catch (Exception)
 					{
-						catalog.Close();
+						if (catalog != null)
+							catalog.Close();
 						pageManager.CloseTablespace(catalogName);
 						catalogs.Remove(catalog);
 						throw;
