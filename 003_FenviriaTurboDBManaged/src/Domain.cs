@@ -507,11 +507,12 @@ namespace Fenviria.TurboDBManaged
         }
 
         /// <summary>
-        /// Copies only the base type; nullable keeps its default of false.
+        /// Copies the base type and the nullable flag.
         /// </summary>
         internal Domain(Domain source)
         {
             this.baseType = source.baseType;
+            this.nullable = source.nullable;
         }
         #endregion
 

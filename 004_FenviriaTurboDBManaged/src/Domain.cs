@@ -280,6 +280,7 @@ namespace Fenviria.TurboDBManaged
         internal Domain(Domain source)
         {
             baseType = source.baseType;
+            nullable = source.nullable;
         }
 
         /// <summary>
