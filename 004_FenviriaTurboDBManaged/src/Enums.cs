@@ -37,13 +37,13 @@ namespace Fenviria.TurboDBManaged
 	[Flags]
 	public enum CommandBehavior
 	{
-		Default,
-		SingleResult,
-		SchemaOnly,
-		KeyInfo,
-		SingleRow,
-		SequentialAccess,
-		CloseConnection
+		Default = 0,
+		SingleResult = 1,
+		SchemaOnly = 2,
+		KeyInfo = 4,
+		SingleRow = 8,
+		SequentialAccess = 16,
+		CloseConnection = 32
 	}
 #endif
 
