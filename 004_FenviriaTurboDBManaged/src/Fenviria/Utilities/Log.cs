@@ -22,9 +22,11 @@ namespace Fenviria.Utilities {
         }
 
         internal void Close() {
-            if (logWriter != null) {
-                logWriter.Close();
-                logWriter = null;
+            lock (writerLock) {
+                if (logWriter != null) {
+                    logWriter.Close();
+                    logWriter = null;
+                }
             }
         }
 
@@ -133,7 +135,7 @@ namespace Fenviria.Utilities {
         }
 
         private void WriteLine(string category, string text) {
-            // Double-checked: the unlocked test skips the lock once the writer exists.
+            // Double-checked: the unlocked test skips the creation block once the writer exists.
             if (logWriter == null) {
                 lock (writerLock) {
                     if (logWriter == null && !string.IsNullOrEmpty(LogFileDirectory) && !this.logFileCreationFailed) {
@@ -161,10 +163,12 @@ namespace Fenviria.Utilities {
                     }
                 }
             }
-            if (logWriter != null) {
-                // Columns are timestamp, thread id padded to 4, category, then text.
-                logWriter.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,4} {2:-4} {3}", DateTime.Now,
-                    Thread.CurrentThread.ManagedThreadId, category, text));
+            lock (writerLock) {
+                if (logWriter != null) {
+                    // Columns are timestamp, thread id padded to 4, category, then text.
+                    logWriter.WriteLine(string.Format("{0:yyyy-MM-dd HH:mm:ss.fff} {1,4} {2:-4} {3}", DateTime.Now,
+                        Thread.CurrentThread.ManagedThreadId, category, text));
+                }
             }
         }
     }
