@@ -302,6 +302,7 @@ namespace Fenviria.TurboDBManaged {
 
 
         public override CompareResult CompareTo( FieldBase otherValue, CompareOptions options ) {
+            OnRecordNeeded();
             return expression.Value.CompareTo( otherValue, options );
         }
 
@@ -382,36 +383,36 @@ namespace Fenviria.TurboDBManaged {
 
         public override long GetLong( bool cast ) {
             OnRecordNeeded();
-            return dataValue.GetLong( false );
+            return dataValue.GetLong( cast );
         }
 
 
         public override string GetString( bool cast ) {
             OnRecordNeeded();
-            return dataValue.GetString( false );
+            return dataValue.GetString( cast );
         }
 
         public override double GetDouble( bool cast ) {
             OnRecordNeeded();
-            return dataValue.GetDouble( false );
+            return dataValue.GetDouble( cast );
         }
 
 
         public override DateTime GetDateTime( bool cast ) {
             OnRecordNeeded();
-            return dataValue.GetDateTime( false );
+            return dataValue.GetDateTime( cast );
         }
 
 
         public override Guid GetGuid( bool cast ) {
             OnRecordNeeded();
-            return dataValue.GetGuid( false );
+            return dataValue.GetGuid( cast );
         }
 
 
         public override Blob GetBits( bool cast ) {
             OnRecordNeeded();
-            return dataValue.GetBits( false );
+            return dataValue.GetBits( cast );
         }
 
 
