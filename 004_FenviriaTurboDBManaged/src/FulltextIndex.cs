@@ -292,6 +292,7 @@ namespace Fenviria.TurboDBManaged {
 					curFrequency = Buffers.GetInt16(valueBufB, 8);
 					recNos.Add(curRecNo);
 					frequencies.Add(curFrequency);
+					valueBufB.CopyTo(valueBufA, 0);
 					// Stops at the first entry with a different word id, since entries are grouped
 					// by word id.
 					while (Tree.FindNextValue(valueBufA, valueBufB)) {
