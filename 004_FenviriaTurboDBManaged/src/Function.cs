@@ -17,10 +17,12 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		/// <summary>
-		/// The copy does not take over the catalog services or the table name, so a clone can only
-		/// be prepared if those are set some other way.
+		/// The copy takes over the catalog services and the table name, so a clone can be
+		/// prepared on its own.
 		/// </summary>
 		internal CurrentRecordIdFunction (CurrentRecordIdFunction source) : base(source) {
+			this.catalogServices = source.catalogServices;
+			this.tableName = source.tableName;
 			// Is copied again in Prepare method
 			this.table = source.table;
 		}
