@@ -232,10 +232,10 @@ namespace Fenviria.TurboDBManaged
         public override bool RefersTo(string columnName)
         {
             bool result = false;
-            // Iterates all capacity slots, not just the first length, so slots beyond the used
-            // levels take part in the comparison.
-            foreach (IndexVectorItem item in items)
+            // Iterates only the first length slots, so slots beyond the used levels are ignored.
+            for (int i = 0; i < length; i++)
             {
+                IndexVectorItem item = items[i];
                 if (item.columnName.IsTdbIdentifierEqual(columnName))
                 {
                     result = true;
@@ -375,8 +375,7 @@ namespace Fenviria.TurboDBManaged
         /// <summary>
         /// True when the given vector is a prefix of this one: same columns, same direction, and
         /// sizes not exceeding ours unless our size is 0 or less. An empty vector gives false; a
-        /// longer vector throws at items[i] once i reaches capacity, or compares default slots
-        /// below that.
+        /// longer vector gives false.
         /// </summary>
         public override bool Covers(IndexDefinition definition)
         {
@@ -384,7 +383,7 @@ namespace Fenviria.TurboDBManaged
             if (definition is IndexVector)
             {
                 IndexVector vector = (IndexVector)definition;
-                for (int i = 0; i < vector.Length; i++)
+                for (int i = 0; i < vector.Length && i < length; i++)
                 {
                     // A non-positive size on this side accepts any requested size.
                     if (items[i].fieldNo != vector.items[i].fieldNo
