@@ -24,7 +24,7 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		/// <summary>
-		/// The sign stays set after inverting here, so calling Calculate would invert the value a
+		/// The value is inverted here and its sign cleared, so calling Calculate never inverts it a
 		/// second time.
 		/// </summary>
 		internal Literal(object value, bool negative, Domain domain) {
@@ -32,6 +32,7 @@ namespace Fenviria.TurboDBManaged {
 			this.value   = domain.CreateDataValue();
 			this.value.SetValue(value, false);
 			if(negative) this.InvertValue();
+			this.negative = false;
 		}
 
 		internal Literal(Literal source) : base(source) {
