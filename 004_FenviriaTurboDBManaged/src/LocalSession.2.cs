@@ -304,7 +304,7 @@ namespace Fenviria.TurboDBManaged {
 			expression.Prepare(null, variables, session);
 			// The type check runs once at setup, against the prepared expression's domain;
 			// assignment at run time relies on it.
-			if (!variable.Domain.CanConvertTo(expression.Value.Domain))
+			if (!expression.Value.Domain.CanConvertTo(variable.Domain))
 				throw new TurboDBTypeMismatchException(variable.Domain, expression.Value.Domain);
 		}
 
@@ -344,15 +344,15 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		internal override int DoExecute() {
-			// Starts at -1, so a loop that executes row-counting statements reports one less than
-			// their total; with no counts it stays -1.
+			// Starts at -1, so a loop that executes row-counting statements reports their total;
+			// with no counts it stays -1.
 			int result = -1;
 			int statementResult;
 
 			while (condition.Evaluate() == LogicalValue.True) {
 				statementResult = innerStatement.DoExecute();
 				if (statementResult >= 0)
-					result += statementResult;
+					result = (result < 0 ? 0 : result) + statementResult;
 			}
 			return result;
 		}
