@@ -131,6 +131,7 @@ namespace Fenviria.TurboDBManaged {
 			Finish();
 			// Release shared resources.
 			Database.TheDatabase.CloseCatalog(mainCatalog.Name);
+			mainCatalog = null;
 		}
 
 
@@ -270,8 +271,6 @@ namespace Fenviria.TurboDBManaged {
 		internal void CreateBaseTable(string tableName, short tableLevel, EncryptionAlgorithm encryptionAlgorithm, string password, 
 			ColumnDefinitionList columnDefinitions, KeyDefinitionList keyDefinitions, List<CheckConstraint> constraints, List<ForeignKey> foreignKeys) {
 			mainCatalog.CreateBaseTable(tableName, tableLevel, encryptionAlgorithm, password, columnDefinitions, keyDefinitions, constraints, foreignKeys);
-			// The table password replaces the session password that a later reopen will use.
-			this.password = password;
 		}
 
 
