@@ -23,7 +23,8 @@ namespace Fenviria.TurboDBManaged {
 				throw new InvalidOperationException("Cannot clear lock requests in active state.");
 			for (int i = 0; i < lockRequests.Count; i++) {
 				lockRequests[i].type = LockType.None;
-				lockEvents[i].Reset();
+				if (i < lockEvents.Length)
+					lockEvents[i].Reset();
 			}
 		}
 
@@ -213,8 +214,8 @@ namespace Fenviria.TurboDBManaged {
 					// lock covers it.
 					if (lockRequests[index].writeLocks <= 0) {
 						lockRequests[index].locker.ReleaseRead(this);
-						lockRequests[index].readLocks = 0;
 					}
+					lockRequests[index].readLocks = 0;
 				}
 				break;
 			default:
@@ -252,7 +253,7 @@ namespace Fenviria.TurboDBManaged {
 		public int Wait(int milliSeconds) {
 			int obtainedLockIndex;
 			int i = 0; 
-			while (i < lockRequests.Count && (lockRequests[i].type != LockType.None) && (!lockRequests[i].obtained))
+			while (i < lockRequests.Count && ((lockRequests[i].type == LockType.None) || lockRequests[i].obtained))
 				i++;
 			if (lockEvents[i].WaitOne(milliSeconds))
 				obtainedLockIndex = i;
