@@ -48,12 +48,12 @@ namespace Fenviria.TurboDBManaged {
 			lock (readers) {
 				if (!TryAcquireRead(client)) {
 					readerQueue.Enqueue(client);
-					Monitor.Exit(this);
+					Monitor.Exit(readers);
 					client.Wait(-1);
-					Monitor.Enter(this);
+					Monitor.Enter(readers);
 					readerQueue.Dequeue();
+					readers.Add(client);
 				}
-				readers.Add(client);
 			}
 		}
 
@@ -76,9 +76,9 @@ namespace Fenviria.TurboDBManaged {
 				CheckInvariant();
 				if (!TryAcquireWrite(client)) {
 					writerQueue.Enqueue(client);
-					Monitor.Exit(this);
+					Monitor.Exit(readers);
 					client.Wait(-1);
-					Monitor.Enter(this);
+					Monitor.Enter(readers);
 					writerQueue.Dequeue();
 				}
 				writer = client;
