@@ -2,7 +2,7 @@ namespace Fenviria.TurboDBManaged {
     class Numbers {
 
         public static long MakeInt64( int lowInt32, int highInt32 ) {
-            long result = (long) lowInt32;
+            long result = (long) (uint) lowInt32;
             result |= ( (long) highInt32 ) << 32;
             return result;
         }
