@@ -87,6 +87,7 @@ namespace Fenviria.TurboDBManaged {
             if(tablespaces.ContainsKey(tablespaceName))
                 throw new TurboDBException("Tablespace '{0}'cannot be compressed because it is still in use.", null, tablespaceName);
             string tempFileName = fileName + ".bak";
+            int errorCount = errors.Count;
 
             try {
                 MoveFile(fileName, tempFileName);
@@ -147,8 +148,9 @@ namespace Fenviria.TurboDBManaged {
 
             tsNew.Close();
             tsOld.Close();
-            // Delete old file
-            DeleteFile(tempFileName);
+            // Delete old file unless a storage failed to copy
+            if(errors.Count == errorCount)
+                DeleteFile(tempFileName);
         }
 
         #endregion

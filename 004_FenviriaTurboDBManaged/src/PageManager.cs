@@ -316,7 +316,7 @@ namespace Fenviria.TurboDBManaged
 						temporaryTiles.Add(tile);
 				}
 				foreach (Tile tile in temporaryTiles) {
-					tile.Unchain();
+					Unchain(tile);
 					tiles.Remove(CalcTileKey(tile));
 					tile.Reset();
 					ReturnTile(tile);
@@ -335,7 +335,7 @@ namespace Fenviria.TurboDBManaged
 					temporaryTiles.Add(tile);
 				}
 				foreach (Tile tile in temporaryTiles) {
-					tile.Unchain();
+					Unchain(tile);
 					tiles.Remove(CalcTileKey(tile));
 					// Locked tiles are still removed from the cache but are not pooled, so their
 					// holders keep a valid buffer.
@@ -353,9 +353,9 @@ namespace Fenviria.TurboDBManaged
 			lock (this) {
 				Tile tile = GetUnusedTile(multi);
 				tile.tileNo = tileNo;
-				// The offset is computed in int before the cast to long, so it wraps once tileNo *
-				// tileSize passes int.MaxValue.
-				stream.Seek((long)(tileNo * tileSize), SeekOrigin.Begin);
+				// The offset is computed in long, so it does not wrap once tileNo * tileSize
+				// passes int.MaxValue.
+				stream.Seek((long)tileNo * tileSize, SeekOrigin.Begin);
 				stream.Read(tile.data, 0, multi * tileSize);
 				if (storage.Encryption != null) {
 					// When pages are smaller than a tile, each page inside the tile is decrypted
@@ -430,6 +430,7 @@ namespace Fenviria.TurboDBManaged
 					else {
 						lastUsedTile.prior = tile;
 						tile.next = lastUsedTile;
+						lastUsedTile = tile;
 					}
 				}
 				// A new tile exists only in the cache with tileNo -1. It gets a file position when
@@ -509,7 +510,7 @@ namespace Fenviria.TurboDBManaged
 
 		protected void SaveTile(Storage storage, Tile tile)
 		{
-			stream.Seek((long)(tile.tileNo * tileSize), SeekOrigin.Begin);
+			stream.Seek((long)tile.tileNo * tileSize, SeekOrigin.Begin);
 			int n = storage.PageSize >= tileSize ? 1 : tileSize / storage.PageSize;
 			if (storage.Encryption != null) {
 				for (int i = 0; i < n; i++) {
@@ -636,17 +637,25 @@ namespace Fenviria.TurboDBManaged
 			while (shiftCount > 0 && lastTile != null) {
 				if (lastTile.Locks <= 0 && !lastTile.Modified) {
 					tiles.Remove(CalcTileKey(lastTile));
+					var prior = lastTile.prior;
+					Unchain(lastTile);
 					lastTile.Reset();
 					ReturnTile(lastTile);
-					var prior = lastTile.prior;
-					lastTile.Unchain();
 					lastTile = prior;
-					shiftCount++;
+					shiftCount--;
 				}
 				else {
 					lastTile = lastTile.prior;
 				}
 			}
+		}
+
+
+		void Unchain(Tile tile)
+		{
+			if (tile == lastUsedTile)
+				lastUsedTile = tile.next;
+			tile.Unchain();
 		}
 
 
@@ -666,8 +675,10 @@ namespace Fenviria.TurboDBManaged
 					Shrink();
 			}
 
-			if (unusedTiles[idx].Count <= 0)
+			if (unusedTiles[idx].Count <= 0) {
 				unusedTiles[idx].Enqueue(new Tile(tileSize, multi));
+				memorySize += (long)multi * tileSize;
+			}
 
 			return unusedTiles[idx].Dequeue();
 		}
@@ -729,7 +740,7 @@ namespace Fenviria.TurboDBManaged
 			}
 			// remove entries from tiles & join free paragraphs
 			foreach (Tile tile in temporaryTiles) {
-				tile.Unchain();
+				Unchain(tile);
 				tiles.Remove(CalcTileKey(firstTileNo, tile.tileIdx));
 				if (tile.Locks <= 0) {
 					tile.Reset();
@@ -883,8 +894,9 @@ namespace Fenviria.TurboDBManaged
 				throw new TurboDBException("Tablespace '{0}'cannot be compressed because it is still in use.", null, tablespaceName);
 			// The container is moved to .bak, and every named storage is copied tile by tile into
 			// a fresh file. A storage that fails to copy is recorded in errors and its partial
-			// copy discarded. The backup is deleted even when errors occurred.
+			// copy discarded. The backup is kept when errors occurred.
 			string backupFile = fileName + ".bak";
+			int errorCount = errors.Count;
 			try {
 				MoveFile(fileName, backupFile);
 			}
@@ -932,7 +944,8 @@ namespace Fenviria.TurboDBManaged
 			}
 			newTablespace.Close();
 			backupTablespace.Close();
-			DeleteFile(backupFile);
+			if (errors.Count == errorCount)
+				DeleteFile(backupFile);
 		}
 
 
