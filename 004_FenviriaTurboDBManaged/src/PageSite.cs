@@ -157,13 +157,15 @@ namespace Fenviria.TurboDBManaged
 		}
 		internal static void CopyBytes(PageSite fromPage, int fromIndex, PageSite toPage, int toIndex, int length)
 		{
-			// Copies between two loaded pages; the target tile is not flagged as modified here.
+			// Copies between two loaded pages; the target tile is flagged as modified here.
 			toPage.tile.Data.SetBytes(toPage.tileOffset+toIndex, fromPage.tile.Data, fromPage.tileOffset+fromIndex, length);
+			toPage.tile.Modified = true;
 		}
 		internal void MoveBytes(int fromIndex, int toIndex, int length)
 		{
-			// Moves within the loaded page; the tile is not flagged as modified here.
+			// Moves within the loaded page; the tile is flagged as modified here.
 			tile.Data.MoveBytes(tileOffset+fromIndex, tileOffset+toIndex, length);
+			tile.Modified = true;
 		}
 		internal string GetSZString(int index)
 		{
@@ -212,13 +214,14 @@ namespace Fenviria.TurboDBManaged
 		}
 		internal int SetWPUTF16String(int index, string str, int count)
 		{
-			// This write does not set tile.Modified, so only a separate write marks the page for
-			// commit.
+			// This write sets tile.Modified, so the page is marked for commit.
+			tile.Modified = true;
 			return tile.Data.SetWPUTF16String(tileOffset+index, str, count);
 		}
 		internal void SetWPUTF16String(ref int index, string str)
 		{
 			tile.Data.SetWPUTF16String(tileOffset, ref index, str, str.Length);
+			tile.Modified = true;
 		}
 		#endregion
 		
