@@ -276,6 +276,10 @@ namespace Fenviria.TurboDBManaged {
 		protected override void DoCalculate() {
 			switch (type) {
 				case FunctionType.StdDev:
+					if (value1.IsDBNull) {
+						value.SetToDBNull();
+						break;
+					}
 					double d = value2.GetDouble(false);
 					// This is the population variance: (sum of squares - sum*sum/n) / n. For
 					// example, values 1, 2, 3 give (14 - 36/3) / 3 = 2/3, and the square root is
