@@ -52,7 +52,7 @@ namespace Fenviria.TurboDBManaged
                 // returned without TOP.
                 if (result.StartsWith("select", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    result = String.Format("SELECT TOP {0} " + result.Substring(7), top);
+                    result = String.Format("SELECT TOP {0} ", top) + result.Substring(7);
                 }
                 return result;
             }
