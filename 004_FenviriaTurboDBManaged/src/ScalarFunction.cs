@@ -61,7 +61,7 @@ namespace Fenviria.TurboDBManaged {
          functionInfos.AddRoutine(new RoutineInfo("Frac", new CalculationFunction(CalcFrac), null, TurboDBType.Float, 1, new TurboDBType[] { TurboDBType.Float }));
          functionInfos.AddRoutine(new RoutineInfo("Hour", new CalculationFunction(CalcHour), null, TurboDBType.Byte, 1, new TurboDBType[] { TurboDBType.DateTime }));
          functionInfos.AddRoutine(new RoutineInfo("Int", new CalculationFunction(CalcInt), null, TurboDBType.LargeInt, 1, new TurboDBType[] { TurboDBType.Float }));
-         functionInfos.AddRoutine(new RoutineInfo("LeftStr", new CalculationFunction(CalcLeftStr), null, TurboDBType.WideString, 1, new TurboDBType[] { TurboDBType.WideString, TurboDBType.Integer }));
+         functionInfos.AddRoutine(new RoutineInfo("LeftStr", new CalculationFunction(CalcLeftStr), null, TurboDBType.WideString, 2, new TurboDBType[] { TurboDBType.WideString, TurboDBType.Integer }));
          functionInfos.AddRoutine(new RoutineInfo("Len", new CalculationFunction(CalcLength), null, TurboDBType.Integer, 1, new TurboDBType[] { TurboDBType.WideString }));
          functionInfos.AddRoutine(new RoutineInfo("Length", new CalculationFunction(CalcLength), null, TurboDBType.Integer, 1, new TurboDBType[] { TurboDBType.WideString }));
          functionInfos.AddRoutine(new RoutineInfo("Log", new CalculationFunction(CalcLog), null, TurboDBType.Float, 1, new TurboDBType[] { TurboDBType.Float }));
