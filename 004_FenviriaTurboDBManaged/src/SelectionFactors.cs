@@ -334,7 +334,7 @@ namespace Fenviria.TurboDBManaged {
 
 		internal override string SqlText {
 			get {
-				return this.leftExpression.SqlText + " BETWEEN " + this.lowerExpression.SqlText + " AND " + this.upperExpression.SqlText;
+				return ( Negated ? "NOT " : "" ) + this.leftExpression.SqlText + " BETWEEN " + this.lowerExpression.SqlText + " AND " + this.upperExpression.SqlText;
 			}
 		}
 
@@ -355,7 +355,7 @@ namespace Fenviria.TurboDBManaged {
 
 		/// <summary>
 		/// Lower and upper bounds are both inclusive, and a failed lower comparison returns False
-		/// without comparing the upper bound. Negated is not applied here.
+		/// without comparing the upper bound. Negated is applied to the result.
 		/// </summary>
 		internal override LogicalValue Evaluate() {
 			base.Evaluate();
@@ -376,6 +376,8 @@ namespace Fenviria.TurboDBManaged {
 				else
 					result = LogicalValue.True;
 			}
+			if ( Negated )
+				result = LogicalValue.InvertLogicalValue( result );
 			return result;
 		}
 
