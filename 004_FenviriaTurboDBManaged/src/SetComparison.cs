@@ -38,10 +38,9 @@ namespace Fenviria.TurboDBManaged {
 
 		internal override string SqlText {
 			get {
-				// The NOT flag is not printed here, so a negated IN renders the same as a plain
-				// one.
+				// The NOT flag is printed before IN when the comparison is negated.
 				string sqlText = LeftExpression.SqlText;
-				sqlText += " IN (";
+				sqlText += Negated ? " NOT IN (" : " IN (";
 				for (int i = 0; i < SetExpressions.Count; i++) {
 					if (i > 0) sqlText += ", ";
 					sqlText += SetExpressions[i].SqlText;
