@@ -805,6 +805,7 @@ namespace Fenviria.TurboDBManaged {
 			while (nextCharIdx < commandText.Length && commandText[nextCharIdx] == '-' && nextCharIdx + 1 < commandText.Length && commandText[nextCharIdx + 1] == '-') {       // eat comment
 				nextCharIdx += 2;
 				while (nextCharIdx < commandText.Length && commandText[nextCharIdx] != '\n') ++nextCharIdx;   // to end of line
+				while (nextCharIdx < commandText.Length && IsWhiteSpace(commandText[nextCharIdx])) ++nextCharIdx;      // eat white space
 			}
 			// The end of the input is shown by TokenType.None with an empty string. IsEoI and
 			// AssertEndOfInput both rely on this pair.
@@ -1109,6 +1110,7 @@ namespace Fenviria.TurboDBManaged {
 					// and the same text is parsed again as a comparison.
 					result = new SearchConditionFactor(negated, ParseSearchCondition());
 					SkipToken(TokenType.RightParenthesis);
+					RemoveState();
 				} catch (TurboDBSyntaxException) {
 					RestoreState();
 					result = ParseComparison(negated);
