@@ -969,13 +969,9 @@ namespace Fenviria.TurboDBManaged
 			byte[] read1 = new byte[len], read2 = new byte[len];
 
 			if (index.Tree.FindFirstValue(read1)) {
-				// Zeroing the record-number prefix makes CompareIndexValues look only at the key
-				// columns. Any two neighbouring entries that compare equal then mean duplicate
-				// keys.
-				Buffers.SetInt32(read1, 0, 0);
+				// Any two neighbouring entries whose key columns compare equal mean duplicate keys.
 				while (index.Tree.FindNextValue(read1, read2)) {
-					Buffers.SetInt32(read2, 0, 0);
-					if (CompareIndexValues(read1, 0, read2, 0, index) == 0) {
+					if (CompareIndexKeys(read1, 0, read2, 0, index.Definition) == 0) {
 						result = false;
 						break;
 					}
