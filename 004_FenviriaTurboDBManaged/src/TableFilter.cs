@@ -72,7 +72,7 @@ namespace Fenviria.TurboDBManaged
 			// When the filter sits on a grouper, the condition must refer to the grouper's
 			// "_Aggregate" and "_Grouping" columns instead of raw row values, so it is rewritten
 			// before it is prepared.
-			if (tableGrouper != null)
+			if (tableGrouper != null && condition != null)
 			{
 				AggregateExchangeVisitor exchanger = new AggregateExchangeVisitor(tableGrouper);
 				// Besides rewriting the condition, this registers each aggregate with the grouper
@@ -88,6 +88,7 @@ namespace Fenviria.TurboDBManaged
 			// The sub-expression is prepared first because the condition is bound against its
 			// Fields.
 			tableSubExpression.Prepare(parameters, condition, null);
+			if (condition != null)
 			try
 			{
 				condition.Prepare(tableSubExpression.Fields, parameters, session);
