@@ -167,6 +167,13 @@ namespace Fenviria.TurboDBManaged
 						sortItem.Expression.Traverse(aev);
 				}
 
+				// Aggregates found only in the sort items need their own fields as well
+				for (int i = fields.Count - groupingExpressions.Count; i < aggregationFunctions.Count; i++)
+				{
+					aggregationFunctions[i].Prepare(tableSubExpression.Fields, parameters, session);
+					fields.Add(new ValueField("_Aggregate", aggregationFunctions[i].SqlText, aggregationFunctions[i].Value.Domain.CreateDataValue()));
+				}
+
 				// Check whether the sort item is based on a non aggregated grouping expression 
 				foreach (Expression groupingExpression in this.GroupingExpressions)
 				{
