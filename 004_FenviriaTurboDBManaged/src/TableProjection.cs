@@ -16,13 +16,15 @@ namespace Fenviria.TurboDBManaged {
 			foreach (SelectElement se in source.selectElements)
 				selectElements.Add(se.Clone());
 
-			fields = source.fields.Clone();
+			fields = source.fields == null ? null : source.fields.Clone();
+			isDistinct = source.isDistinct;
+			aliasName = source.aliasName;
 
 			keys = new KeyDefinitionList(10);
 			foreach (Key key in source.keys)
 				keys.Add(key.Clone());
 
-			tableSubExpression = source.tableSubExpression.Clone();
+			tableSubExpression = source.tableSubExpression == null ? null : source.tableSubExpression.Clone();
 		}
 
 		internal TableProjection(LocalSession database, TableExpressionNode tableSubExpression)
