@@ -162,17 +162,17 @@ namespace Fenviria.TurboDBManaged {
 						resultType = leftTerm.Domain.GetInvertedDomain(true).GetNullableDomain(rightFactor.Domain.Nullable);
 						break;
 				}
-				// A text literal on the left converts the right factor to nullable Float, not the
-				// literal itself. If no conversion works the term is left without a value.
+				// A text literal on the left is itself converted to nullable Float.
+				// If no conversion works the term is left without a value.
 				if (resultType == null) {
-					if (rightFactor is Literal && rightFactor.Domain.IsStringType) {
+					if (rightFactor is Literal && rightFactor.Domain.IsStringType && !leftTerm.Domain.IsStringType) {
 						if (rightFactor.TryForceDomain(leftTerm.Domain)) {
 							//try it again
 							this.Prepare(primaryContext, secondaryContext, sessionServices);
 							return;
 						}
 					} else if (leftTerm.IsLiteral && leftTerm.Domain.IsStringType) {
-						if (rightFactor.TryForceDomain(Domain.Domains.GetDomain(TurboDBType.Float, true))) {
+						if (leftTerm.TryForceDomain(Domain.Domains.GetDomain(TurboDBType.Float, true))) {
 							//try it again
 							this.Prepare(primaryContext, secondaryContext, sessionServices);
 							return;
