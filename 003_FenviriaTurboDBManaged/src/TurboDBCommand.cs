@@ -239,6 +239,7 @@ namespace Fenviria.TurboDBManaged
 						}
 
 						command.Setup(null);
+						command.IncRefCount();
 						prepared = true;
 					}
 					catch (Exception)
@@ -395,7 +396,7 @@ namespace Fenviria.TurboDBManaged
 		protected override DbConnection DbConnection
 		{
 			get { return connection; }
-			set { connection = (TurboDBConnection)value; }
+			set { Connection = (TurboDBConnection)value; }
 		}
 
 

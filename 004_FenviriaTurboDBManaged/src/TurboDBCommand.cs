@@ -176,13 +176,14 @@ namespace Fenviria.TurboDBManaged {
 						command = new Command(connection.Session);
 						command.AddStatement(cs);
 						foreach (TurboDBParameter p in parameters) {
-							// Only ':' is stripped here, unlike the Text path, so an '@' name is
-							// registered under its full name.
-							string name = p.ParameterName.StartsWith(":") ? p.ParameterName.Substring(1, p.ParameterName.Length - 1) : p.ParameterName;
+							// The ':' or '@' prefix is stripped here, as in the Text path.
+							string name = (p.ParameterName.StartsWith(":") || p.ParameterName.StartsWith("@")) ? p.ParameterName.Substring(1, p.ParameterName.Length - 1) : p.ParameterName;
 							command.Parameters.AddParameter(name, p.TurboDBType, 0, 0, p.IsNullable);
-							cs.AddArgument(Expression.CreateColumnReferenceExpression("_Param", p.ParameterName, false));
+							cs.AddArgument(Expression.CreateColumnReferenceExpression("_Param", name, false));
 						}
 						command.Setup(null);
+						// This reference is released in Unprepare.
+						command.IncRefCount();
 						prepared = true;
 					}
 					catch(Exception) {
@@ -254,7 +255,7 @@ namespace Fenviria.TurboDBManaged {
 
 		protected override DbConnection DbConnection {
 			get { return connection; }
-			set { connection = (TurboDBConnection)value; }
+			set { Connection = (TurboDBConnection)value; }
 		}
 
 		public TurboDBConnection Connection {
