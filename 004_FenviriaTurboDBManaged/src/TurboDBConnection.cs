@@ -240,8 +240,8 @@ namespace Fenviria.TurboDBManaged
         public void CloseDatabase()
         {
             // The connection must be closed so that its own pooled session is already returned.
-            // The key passed here is databaseName plus the readOnly and exclusive flags, while
-            // Open connects by name and password only.
+            // The key passed here is databaseName plus the readOnly and exclusive flags, the
+            // same values Open connects with.
             AssertClosed();
 
             if ( !String.IsNullOrEmpty(databaseName) )
@@ -440,7 +440,7 @@ namespace Fenviria.TurboDBManaged
             do {
                 try {
                     session = ConnectionPool.TheConnectionPool.Connect(databaseName, password, 
-                        false, false, cacheSizeMB, timeOut);
+                        readOnly, exclusive, cacheSizeMB, timeOut);
                     session.TemporaryDirectory = temporaryDirectory;
 
                     // The encryption type is read back from the opened catalog, so after Open it
