@@ -70,9 +70,12 @@ namespace Fenviria.TurboDBManaged {
 		public override bool Read() {
 			AssertOpen();
 			bool retVal;
+			if (cursorIndex >= cursors.Count) {
+				return false;
+			}
 			try {
 				if (position == Position.Start) {
-					// Read assumes a current result set; with none, the list index throws.
+					// Read assumes a current result set; with none, it returns false above.
 					retVal = cursors[cursorIndex].MoveFirst();
 					if (retVal) {
 						position = Position.Data;
@@ -192,9 +195,8 @@ namespace Fenviria.TurboDBManaged {
 					length = (int)(dataLength - fieldOffset);
 				}
 				Array.Copy(data.Data, (int)(2 + fieldOffset), buffer, bufferOffset, length);
-				// Returns what is left from fieldOffset on, counting the bytes copied by this
-				// call.
-				retLen = dataLength - fieldOffset; // amount of space still available for more stuff.
+				// Returns the number of bytes copied by this call.
+				retLen = length;
 			}
 			return retLen;
 		}
@@ -395,7 +397,7 @@ namespace Fenviria.TurboDBManaged {
 					length = (int)(dataLength - fieldOffset);
 				}
 				data.CopyTo((int)fieldOffset, buffer, bufferOffset, length);
-				retLen = dataLength - fieldOffset; // amount of space still available for more stuff.
+				retLen = length; // number of chars copied.
 			}
 			return retLen;
 		}
