@@ -143,8 +143,7 @@ namespace Fenviria.TurboDBManaged {
       #region ICollection Members
 
       public override void CopyTo(Array array, int index) {
-         // The array must be a TurboDBParameter[], or the cast throws.
-         this.items.CopyTo((TurboDBParameter[])array, index);
+         ((System.Collections.ICollection)this.items).CopyTo(array, index);
       }
 
       public override int Count {

@@ -177,7 +177,7 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		public override void CopyTo(Array array, int index) {
-			items.CopyTo((TurboDBParameter [])array, index);
+			((System.Collections.ICollection)items).CopyTo(array, index);
 		}
 
 		public override int Count {
