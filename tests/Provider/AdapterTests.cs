@@ -86,5 +86,20 @@ namespace Tests
         {
             return row["FullName", row.RowState == DataRowState.Deleted ? DataRowVersion.Original : DataRowVersion.Current];
         }
+
+        [Fact]
+        public void FillParametersAndSchemaOrdinalsMatchTheCommand()
+        {
+            using (TurboDBConnection connection = OpenWithPersons())
+            {
+                TurboDBCommand select = new TurboDBCommand("SELECT * FROM Person WHERE Age = @age", connection);
+                select.Parameters.Add(new TurboDBParameter("@age", 30));
+                IDataParameter[] parameters = new TurboDBDataAdapter(select).GetFillParameters();
+                Assert.Equal("@age", parameters[0].ParameterName);
+                using (TurboDBDataReader reader = select.ExecuteReader())
+                    foreach (DataRow row in reader.GetSchemaTable().Rows)
+                        Assert.Equal(row["ColumnName"], reader.GetName((int)row["ColumnOrdinal"]));
+            }
+        }
     }
 }

@@ -54,5 +54,23 @@ namespace Tests
                     rows.Add(reader.GetString(0) + ":" + reader.GetInt32(1));
             return rows;
         }
+
+        [Fact]
+        public void ACommandGivenAnotherConnectionRunsOnIt()
+        {
+            using (TurboDBConnection first = TempDb.Open(TempDb.Create()))
+            using (TurboDBConnection second = TempDb.Open(TempDb.Create()))
+            {
+                TempDb.Execute(first, "CREATE TABLE Note (Msg WChar(20))");
+                TempDb.Execute(second, "CREATE TABLE Note (Msg WChar(20))");
+                System.Data.Common.DbCommand insert = first.CreateCommand();
+                insert.CommandText = "INSERT INTO Note VALUES('x')";
+                insert.ExecuteNonQuery();
+                insert.Connection = second;
+                insert.ExecuteNonQuery();
+                Assert.Equal(1, Convert.ToInt32(new TurboDBCommand("SELECT Count(*) FROM Note", first).ExecuteScalar()));
+                Assert.Equal(1, Convert.ToInt32(new TurboDBCommand("SELECT Count(*) FROM Note", second).ExecuteScalar()));
+            }
+        }
     }
 }

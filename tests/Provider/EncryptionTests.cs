@@ -42,6 +42,19 @@ namespace Tests
         }
 
         [Fact]
+        public void CompressAfterCreateTableReopensWithTheDatabasePassword()
+        {
+            string path = CreateWithNote(EncryptionType.AES);
+            using (TurboDBConnection connection = Connect(path, "pw"))
+            {
+                connection.Open();
+                TempDb.Execute(connection, "CREATE TABLE Extra (A Integer)");
+                connection.CompressDatabase();
+                Assert.Equal("Meet at noon", ReadNote(connection));
+            }
+        }
+
+        [Fact]
         public void UnknownEncryptionTypeIsRefused()
         {
             TurboDBConnection connection = new TurboDBConnection(TempDb.NewPath());

@@ -66,5 +66,27 @@ namespace Tests
             connection.CloseDatabase();
             return new FileInfo(connection.DataSource).Length;
         }
+
+        [Fact]
+        public void CompressKeepsAllRowsOfATableLargerThanTheCompressCache()
+        {
+            string path = TempDb.Create();
+            using (TurboDBConnection connection = TempDb.Open(path))
+            {
+                TempDb.Execute(connection, "CREATE TABLE Note (Id AutoInc, Body WChar(200), PRIMARY KEY (Id))");
+                TurboDBCommand insert = new TurboDBCommand("INSERT INTO Note (Body) VALUES(@body)", connection);
+                insert.Parameters.Add(new TurboDBParameter("@body", ""));
+                for (int i = 1; i <= 600; i++)
+                {
+                    insert.Parameters[0].Value = "note " + i;
+                    insert.ExecuteNonQuery();
+                }
+                TempDb.Execute(connection, "DELETE FROM Note WHERE Id > 500");
+                connection.CompressDatabase();
+                Assert.Equal(500, Convert.ToInt32(new TurboDBCommand("SELECT COUNT(*) FROM Note", connection).ExecuteScalar()));
+                Assert.Equal("note 250", new TurboDBCommand("SELECT Body FROM Note WHERE Id = 250", connection).ExecuteScalar());
+            }
+            Assert.False(File.Exists(path + ".bak"));
+        }
     }
 }

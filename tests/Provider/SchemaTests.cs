@@ -33,6 +33,7 @@ namespace Tests
         [InlineData("Tables", "Staff", null, "table_name", "Staff")]
         [InlineData("Columns", "Staff", null, "column_name", "Id,FullName,Dept")]
         [InlineData("Columns", "Staff", "Dept", "data_type", "String")]
+        [InlineData("Columns", "Staff", "Dept", "ordinal_position", "3")]
         [InlineData("Indexes", null, null, "constraint_name", "")]
         [InlineData("Indexes", "Staff", null, "constraint_name", "sys_FKStaffDept,sys_Inr,ByName")]
         [InlineData("Indexes", "Staff", "ByName", "is_unique", "False")]

@@ -68,5 +68,66 @@ namespace Tests
                 Assert.True(r.IsDBNull(2));
             }
         }
+
+        [Fact]
+        public void BlobsAndMemosAreReadBackInChunks()
+        {
+            byte[] data = new byte[10000];
+            new Random(2).NextBytes(data);
+            string memo = new string('a', 5000) + new string('b', 5000);
+            using (TurboDBConnection c = TempDb.Open(TempDb.Create()))
+            {
+                DdlTests.Exec(c, "CREATE TABLE Doc (Body LongVarChar, Data LongVarBinary)");
+                DdlTests.Exec(c, "INSERT INTO Doc VALUES (@p0, @p1)", memo, data);
+                using (TurboDBDataReader r = DdlTests.Command(c, "SELECT Body, Data FROM Doc").ExecuteReader())
+                {
+                    Assert.True(r.Read());
+                    long n;
+                    System.Text.StringBuilder text = new System.Text.StringBuilder();
+                    char[] chars = new char[4096];
+                    for (long offset = 0; (n = r.GetChars(0, offset, chars, 0, chars.Length)) > 0; offset += n)
+                        text.Append(chars, 0, (int)n);
+                    Assert.Equal(memo, text.ToString());
+                    System.IO.MemoryStream bytes = new System.IO.MemoryStream();
+                    byte[] buffer = new byte[4096];
+                    for (long offset = 0; (n = r.GetBytes(1, offset, buffer, 0, buffer.Length)) > 0; offset += n)
+                        bytes.Write(buffer, 0, (int)n);
+                    Assert.Equal(data, bytes.ToArray());
+                }
+            }
+        }
+
+        [Fact]
+        public void RowsMemosAndIndexesSurviveACacheSmallerThanTheData()
+        {
+            string path = TempDb.Create();
+            Licence.Pass();
+            using (TurboDBConnection c = new TurboDBConnection(path))
+            {
+                c.Exclusive = false;
+                c.CacheSizeMB = 1;
+                c.Open();
+                for (int t = 0; t < 3; t++)
+                {
+                    DdlTests.Exec(c, "CREATE TABLE T" + t + " (Id AutoInc, Body LongVarChar, Label WChar(300), PRIMARY KEY (Id))");
+                    DdlTests.Exec(c, "CREATE INDEX ByLabel" + t + " ON T" + t + " (Label)");
+                    using (TurboDBCommand insert = DdlTests.Command(c, "INSERT INTO T" + t + " (Body, Label) VALUES (@p0, @p1)", "", ""))
+                        for (int i = 1; i <= 300; i++)
+                        {
+                            insert.Parameters[0].Value = new string((char)('a' + t), 600 + i);
+                            insert.Parameters[1].Value = "n" + (i * 7919 % 1000) + new string('l', 100);
+                            insert.ExecuteNonQuery();
+                        }
+                }
+            }
+            using (TurboDBConnection c = TempDb.Open(path))
+                for (int t = 0; t < 3; t++)
+                {
+                    Assert.Equal(new List<string> { "300" }, DdlTests.Rows(c, "SELECT COUNT(*) FROM T" + t));
+                    for (int i = 1; i <= 300; i += 23)
+                        Assert.Equal(new List<string> { new string((char)('a' + t), 600 + i) },
+                            DdlTests.Rows(c, "SELECT Body FROM T" + t + " WHERE Label = @p0", "n" + (i * 7919 % 1000) + new string('l', 100)));
+                }
+        }
     }
 }

@@ -58,6 +58,39 @@ END");
         }
 
         [Fact]
+        public void SetAcceptsAValueThatConvertsToTheVariable()
+        {
+            using (TurboDBConnection connection = TempDb.Open(TempDb.Create()))
+            {
+                TempDb.Execute(connection, @"CREATE FUNCTION Half(@n Integer) RETURNS Float AS
+BEGIN
+  DECLARE @f Float
+  SET @f = @n
+  RETURN @f / 2
+END");
+                Assert.Equal(2.5, Convert.ToDouble(Scalar(connection, "SELECT Half(@x)", new TurboDBParameter("@x", 5))));
+            }
+        }
+
+        [Fact]
+        public void WhileReportsAllRowsItsBodyInserts()
+        {
+            using (TurboDBConnection connection = TempDb.Open(TempDb.Create()))
+            {
+                TempDb.Execute(connection, "CREATE TABLE Counter (N Integer)");
+                Assert.Equal(3, TempDb.Execute(connection, @"BEGIN
+  DECLARE @i Integer
+  SET @i = 0
+  WHILE @i < 3 BEGIN
+    INSERT INTO Counter VALUES(@i)
+    SET @i = @i + 1
+  END
+END"));
+                Assert.Equal(3, Convert.ToInt32(Scalar(connection, "SELECT COUNT(*) FROM Counter")));
+            }
+        }
+
+        [Fact]
         public void Procedure()
         {
             string path = TempDb.Create();
