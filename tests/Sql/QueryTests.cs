@@ -29,6 +29,8 @@ namespace Tests
         [InlineData("SELECT CAST('12' AS INTEGER) + CAST(@f AS INTEGER)", "15")]
         [InlineData("SELECT NULLIF(@a, 1)", "")]
         [InlineData("SELECT Upper(NULL)", "")]
+        [InlineData("SELECT '3' * @b", "9")]
+        [InlineData("SELECT '2' * '3'", "6")]
         public void ScalarExpressionsAndFunctions(string sql, string expected)
         {
             using (TurboDBConnection connection = TempDb.Open(TempDb.Create()))
@@ -111,10 +113,26 @@ namespace Tests
         [InlineData("SELECT TOP 2 FullName FROM Person ORDER BY FullName DESC", "Dora;Carl")]
         [InlineData("SELECT DISTINCT Age FROM Person WHERE Age IS NOT NULL ORDER BY Age", "30;40")]
         [InlineData("SELECT -Age FROM Person WHERE Age < @x", "-30")]
+        [InlineData("SELECT FullName FROM Person WHERE Age NOT BETWEEN 35 AND @x", "Anna")]
+        [InlineData("SELECT FullName -- name\nFROM Person WHERE Age < @x", "Anna")]
+        [InlineData("SELECT FullName FROM Person WHERE (CASE WHEN (Age > 35) THEN 1 ELSE 0 END) = 1 ORDER BY FullName", "Bert;Carl")]
+        [InlineData("SELECT DISTINCT CAST(Age AS INTEGER) FROM Person ORDER BY 1", ";30;40")]
+        [InlineData("SELECT StdDev(Age) FROM Person WHERE Age > @x", "")]
         public void Select(string sql, string expected)
         {
             using (TurboDBConnection connection = Persons())
                 Assert.Equal(expected, Rows(connection, sql, new TurboDBParameter("@x", 40), new TurboDBParameter("@p", "B%")));
+        }
+
+        [Fact]
+        public void ComputedColumnsKeepTheirNot()
+        {
+            using (TurboDBConnection connection = TempDb.Open(TempDb.Create()))
+            {
+                TempDb.Execute(connection, "CREATE TABLE T (A Integer, K Integer AS CASE WHEN A NOT BETWEEN 1 AND 5 THEN 1 ELSE 0 END, L Integer AS CASE WHEN A NOT IN (1, 2) THEN 1 ELSE 0 END)");
+                TempDb.Execute(connection, "INSERT INTO T (A) VALUES(3)");
+                Assert.Equal("3,0,1", Rows(connection, "SELECT A, K, L FROM T"));
+            }
         }
 
         [Fact]

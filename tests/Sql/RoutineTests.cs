@@ -91,6 +91,25 @@ END"));
         }
 
         [Fact]
+        public void ProcedureTextKeepsNotInAndTop()
+        {
+            string path = TempDb.Create();
+            using (TurboDBConnection connection = TempDb.Open(path))
+            {
+                TempDb.Execute(connection, "CREATE TABLE Person (FullName WChar(20), Age Integer)");
+                TempDb.Execute(connection, "INSERT INTO Person VALUES('Anna', 30)");
+                TempDb.Execute(connection, "INSERT INTO Person VALUES('Bert', 40)");
+                TempDb.Execute(connection, "CREATE PROCEDURE Others() AS BEGIN SELECT FullName FROM Person WHERE Age NOT IN (30) END");
+                TempDb.Execute(connection, "CREATE PROCEDURE FirstOne() AS BEGIN SELECT TOP 1 FullName FROM Person WHERE FullName <> '{x}' ORDER BY FullName END");
+            }
+            using (TurboDBConnection connection = TempDb.Open(path))
+            {
+                Assert.Equal("Bert", QueryTests.Rows(connection, "CALL Others()"));
+                Assert.Equal("Anna", QueryTests.Rows(connection, "CALL FirstOne()"));
+            }
+        }
+
+        [Fact]
         public void Procedure()
         {
             string path = TempDb.Create();
