@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Fenviria.TurboDBManaged;
 using Xunit;
 
@@ -128,6 +129,45 @@ namespace Tests
                         Assert.Equal(new List<string> { new string((char)('a' + t), 600 + i) },
                             DdlTests.Rows(c, "SELECT Body FROM T" + t + " WHERE Label = @p0", "n" + (i * 7919 % 1000) + new string('l', 100)));
                 }
+        }
+
+        [Fact]
+        public void UniqueKeyRefusesEveryDuplicate()
+        {
+            using (TurboDBConnection c = TempDb.Open(TempDb.Create()))
+            {
+                DdlTests.Exec(c, "CREATE TABLE Part (Nr Integer NOT NULL, Label WChar(10), PRIMARY KEY (Nr))");
+                for (int i = 1; i <= 400; i++)
+                    DdlTests.Exec(c, "INSERT INTO Part VALUES (@p0, @p1)", i * 7 % 401, "p" + i);
+                List<int> accepted = new List<int>();
+                for (int nr = 1; nr <= 400; nr++)
+                    try { DdlTests.Exec(c, "INSERT INTO Part VALUES (@p0, @p1)", nr, "again"); accepted.Add(nr); }
+                    catch (TurboDBException) { }
+                Assert.Empty(accepted);
+                Assert.Equal(new List<string> { "400" }, DdlTests.Rows(c, "SELECT COUNT(*) FROM Part"));
+            }
+        }
+
+        [Fact]
+        public void ReadingThroughAnIndexWhileDeletingTheReadRowsSkipsNoRow()
+        {
+            using (TurboDBConnection c = TempDb.Open(TempDb.Create()))
+            {
+                DdlTests.Exec(c, "CREATE TABLE Task (Nr Integer, Done Boolean)");
+                for (int i = 1; i <= 310; i++)
+                    DdlTests.Exec(c, "INSERT INTO Task VALUES (@p0, @p1)", i * 7 % 311, false);
+                DdlTests.Exec(c, "CREATE INDEX ByNr ON Task (Nr)");
+                List<int> seen = new List<int>();
+                using (TurboDBDataReader r = DdlTests.Command(c, "SELECT Nr FROM Task WHERE Nr >= 1 AND Nr <= 310").ExecuteReader())
+                    while (r.Read())
+                    {
+                        int nr = Convert.ToInt32(r.GetValue(0));
+                        seen.Add(nr);
+                        if (nr % 2 == 0)
+                            DdlTests.Exec(c, "DELETE FROM Task WHERE Nr = @p0", nr);
+                    }
+                Assert.Equal(Enumerable.Range(1, 310), seen);
+            }
         }
     }
 }
