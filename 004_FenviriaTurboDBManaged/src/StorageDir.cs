@@ -28,7 +28,7 @@ namespace Fenviria.TurboDBManaged
             long stgSize = CalcSize();
 
 			DirectoryEntry entry;
-            // i holds the index before the first slot to check, so the search begins at
+            // i holds the index before the first slot to check, so the search begins after
             // startDirIndex, or at 0 when that is negative.
             int i = (startDirIndex >= 0) ? startDirIndex : -1;
 			// Continues only while entry i+1 lies wholly within the storage size.
