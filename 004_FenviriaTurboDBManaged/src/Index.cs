@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using Fenviria.Utilities;
-using mv = Fenviria.TurboDBManaged;
 
 namespace Fenviria.TurboDBManaged
 {
