@@ -169,7 +169,7 @@ namespace Fenviria.TurboDBManaged {
       private static void CalcDatetimeStr(ArgumentCollection arguments, DataValue result) {
          // The format byte defaults to 2 when the optional second argument is omitted; DatetimeStr
          // is registered with one required argument.
-         byte format = (byte)(arguments.Count > 1 ? arguments[1].Value.GetLong(false) : (int)2);
+         byte format = (byte)(arguments.Count > 1 ? arguments[1].Value.GetLong(false) : 2);
          result.SetString(arguments[0].Value.GetDateTime(false).GetDateTimeString(format), false);
       }
 
@@ -338,7 +338,7 @@ namespace Fenviria.TurboDBManaged {
 
       private static void CalcTimeStr(ArgumentCollection arguments, DataValue result) {
          // The format byte defaults to 2 when the optional second argument is omitted.
-         byte format = (byte)(arguments.Count > 1 ? arguments[1].Value.GetLong(false) : (int)2);
+         byte format = (byte)(arguments.Count > 1 ? arguments[1].Value.GetLong(false) : 2);
          result.SetString(arguments[0].Value.GetDateTime(false).GetTimeString(format), false);
       }
 

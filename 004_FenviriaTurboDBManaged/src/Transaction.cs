@@ -191,7 +191,7 @@ namespace Fenviria.TurboDBManaged
 
         private void WriteLongValues(RecordBlob[] longValues)
         {
-            this.logWriter.Write((int)longValues.Length);
+            this.logWriter.Write(longValues.Length);
             for (int i = 0; i < longValues.Length; i++)
             {
                 // Memo takes precedence over blob when both are set; neither present is logged as
@@ -206,7 +206,7 @@ namespace Fenviria.TurboDBManaged
                     this.logWriter.Write((byte)2);
                     this.logWriter.Write(longValues[i].blob.Length);
                     if (longValues[i].blob.Length > 0)
-                        this.logWriter.Write(longValues[i].blob.Data, 0, (int)longValues[i].blob.Length);
+                        this.logWriter.Write(longValues[i].blob.Data, 0, longValues[i].blob.Length);
                 }
                 else
                 {
