@@ -339,7 +339,7 @@ namespace Fenviria.TurboDBManaged
 									finally
 									{
 										if (baTable != null)
-											((IDisposable)baTable).Dispose();
+											baTable.Dispose();
 									}
 								}
 								Table targetTable = GetTable(table.Name, true);
@@ -683,15 +683,15 @@ namespace Fenviria.TurboDBManaged
 
 		public void LinkTable(Table table, LinkColumnDefinition linkColDef, bool force)
 		{
-			Table lincol = force ? GetTable(linkColDef.LinkedTableName, false) : FindLoadedTable(linkColDef.LinkedTableName);
-			if (lincol == null)
+			Table linkedTable = force ? GetTable(linkColDef.LinkedTableName, false) : FindLoadedTable(linkColDef.LinkedTableName);
+			if (linkedTable == null)
 			{
 				if (force)
 					throw new TurboDBException("Link or relation column '{0}' is invalid. Referenced table '{1}' is not available.", null, linkColDef.Name, linkColDef.LinkedTableName);
 				// ignore otherwise as we will be called later
 			}
 			else
-				linkColDef.SetLinkedTable(lincol);
+				linkColDef.SetLinkedTable(linkedTable);
 		}
 
 		/// <summary>
