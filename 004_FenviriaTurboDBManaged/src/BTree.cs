@@ -320,7 +320,7 @@ namespace Fenviria.TurboDBManaged {
 		override
 			internal int FindKeyExact4(byte[] val, byte[] buffer) {
 			
-			int found = 0;	
+			int foundRecordNo = 0;	
 			if (TreeHeight > 0) {
 				//Hold original key
 				int key = Buffers.GetInt32(val, 0);
@@ -339,13 +339,13 @@ namespace Fenviria.TurboDBManaged {
 					}
 					if (result) {
 						GetValue(pages[height - 1], itemIdx, buffer);			
-						found = Buffers.GetInt32(buffer, 0);
+						foundRecordNo = Buffers.GetInt32(buffer, 0);
 					}
 				} finally {
 					Buffers.SetInt32(val, 0, key);
 				}
 			}
-			return found;			
+			return foundRecordNo;			
 
 		}
 
@@ -528,7 +528,7 @@ namespace Fenviria.TurboDBManaged {
 						} else {//merge page with toPage
 							GetValue(predPage, idx, val);
 							int oldSuccNo = GetPredPageNo(fromPage, 0);
-							DoInsertItem(toPage, (short)GetItemCount(toPage), val, oldSuccNo);
+							DoInsertItem(toPage, GetItemCount(toPage), val, oldSuccNo);
 							JoinPages(toPage, fromPage);
 							AddFreePage(fromPage);
 							SetPredPageNo(predPage, (short)(idx + 1), 0);
@@ -555,7 +555,7 @@ namespace Fenviria.TurboDBManaged {
 						} else {//merge page with right neighbor
 							GetValue(predPage, idx, val);
 							int oldPredNo = GetPredPageNo(fromPage, 0);
-							DoInsertItem(toPage, (short)GetItemCount(toPage), val, oldPredNo);
+							DoInsertItem(toPage, GetItemCount(toPage), val, oldPredNo);
 							JoinPages(toPage, fromPage);
 							AddFreePage(fromPage);
 							SetPredPageNo(predPage, (short)(idx + 1), 0);
@@ -639,8 +639,8 @@ namespace Fenviria.TurboDBManaged {
 		private short FindItemByPredNo(int pageNo, PageSite page) {
 			short itemIdx = -1;
 			for (short i = 0; i < GetItemCount(page); i++) {
-				int page1 = GetPredPageNo(page, i);
-				if (page1 == pageNo) {
+				int predPageNo = GetPredPageNo(page, i);
+				if (predPageNo == pageNo) {
 					itemIdx = i;
 					break;
 				}
@@ -688,8 +688,8 @@ namespace Fenviria.TurboDBManaged {
 		private short FindItemBySuccNo(int pageNo, PageSite page) {
 			short itemIdx = -1;
 			for (short i = 0; i < GetItemCount(page); i++) {
-				int page1 = GetSuccPageNo(page, i);
-				if (page1 == pageNo) {
+				int succPageNo = GetSuccPageNo(page, i);
+				if (succPageNo == pageNo) {
 					itemIdx = i;
 					break;
 				}
