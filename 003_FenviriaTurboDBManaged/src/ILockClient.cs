@@ -10,7 +10,7 @@ namespace Fenviria.TurboDBManaged {
     /// <summary>
     /// The parameter spelling is used as it stands; true limits release to read locks.
     /// </summary>
-    void ReleaseObtainedLocks(bool onylReads);
+    void ReleaseObtainedLocks(bool onlyReads);
     void ReleaseAllLocks();
     /// <summary>
     /// Returns whether the write lock was obtained.

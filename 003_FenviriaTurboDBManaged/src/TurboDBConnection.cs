@@ -30,7 +30,7 @@ namespace Fenviria.TurboDBManaged
         private ConnectionState state;
         private LocalSession session;
         private string password;
-        private bool persistsecurityinfo;
+        private bool persistSecurityInfo;
         private TurboDBPasswordNeededEventHandler passwordNeeded;
         private TurboDBTransaction currentTransaction;
         private TurboDBLogEvent eventLogged;
@@ -1815,7 +1815,7 @@ namespace Fenviria.TurboDBManaged
                 // The text is captured before the password is appended. Because of this, the trace
                 // log never receives the password, even when Persist Security Info is set.
                 string loggedConnectionString = sb.ToString();
-                if (persistsecurityinfo)
+                if (persistSecurityInfo)
                 {
                     sb.Append(
                         string.Format(";{0}=\"{1}\"", connStrPassword, password));
@@ -1892,7 +1892,7 @@ namespace Fenviria.TurboDBManaged
                     }
                     else if (String.Compare(name, connStrSavePassword, StringComparison.InvariantCultureIgnoreCase) == 0)
                     {
-                        persistsecurityinfo = Convert.ToBoolean(val);
+                        persistSecurityInfo = Convert.ToBoolean(val);
                     }
                     else
                     {

@@ -62,14 +62,14 @@ namespace Fenviria.TurboDBManaged {
 #endif
     private Object GetTurboDBProviderServicesInstance() {
       if (turbodbServices == null) {
-        string entassembly;
+        string entityAssemblyName;
         try {
-          entassembly = this.GetType().Assembly.FullName.Replace(this.GetType().Assembly.GetName().Name, "Fenviria.TurboDB.Managed.Entity");
+          entityAssemblyName = this.GetType().Assembly.FullName.Replace(this.GetType().Assembly.GetName().Name, "Fenviria.TurboDB.Managed.Entity");
         } catch {
-          entassembly = "";
+          entityAssemblyName = "";
         }
 
-        Type turbodbServicesType = Type.GetType("Fenviria.TurboDBManaged.TurboDBProviderServices, " + entassembly, false);
+        Type turbodbServicesType = Type.GetType("Fenviria.TurboDBManaged.TurboDBProviderServices, " + entityAssemblyName, false);
         if (turbodbServicesType != null) {
           FieldInfo fi = turbodbServicesType.GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Instance);
           turbodbServices = fi.GetValue(null);

@@ -80,14 +80,14 @@ namespace Fenviria.TurboDBManaged {
 
          int result = -1;
          for (int index = 0; index < items.Count; index++) {
-            int tmp1 = 0;
+            int storedPrefixLength = 0;
             // Stored names are indexed without a check, so a stored empty name throws here.
             if (items[index].ParameterName[0] == ':' ||
-               items[index].ParameterName[0] == '@') tmp1 = 1;
-            int tmp2 = 0;
-            if (parameterName[0] == ':' || parameterName[0] == '@') tmp2 = 1;
-            if (StringExtensions.IsTdbIdentifierEqual(items[index].ParameterName, tmp1, items[index].ParameterName.Length - tmp1,
-                                                      parameterName, tmp2, parameterName.Length - tmp2)) {
+               items[index].ParameterName[0] == '@') storedPrefixLength = 1;
+            int searchedPrefixLength = 0;
+            if (parameterName[0] == ':' || parameterName[0] == '@') searchedPrefixLength = 1;
+            if (StringExtensions.IsTdbIdentifierEqual(items[index].ParameterName, storedPrefixLength, items[index].ParameterName.Length - storedPrefixLength,
+                                                      parameterName, searchedPrefixLength, parameterName.Length - searchedPrefixLength)) {
                result = index;
                break;
             }

@@ -999,13 +999,13 @@ namespace Fenviria.TurboDBManaged {
         // ... and try to open indexes again
         foreach (Index index in Indexes) { TryOpenIndex(index); }
         if (recordIdColDef != null) {
-          IndexVector vector3 = new IndexVector();
-          vector3.AddLevel((Int16)recordIdColDef.ColumnIndex, recordIdColDef.ColumnType, (Int16)recordIdColDef.BufferSize, false);
-          Index index = FindIndexForDefinition(vector3, true, false, true);
+          IndexVector recordIdVector = new IndexVector();
+          recordIdVector.AddLevel((Int16)recordIdColDef.ColumnIndex, recordIdColDef.ColumnType, (Int16)recordIdColDef.BufferSize, false);
+          Index index = FindIndexForDefinition(recordIdVector, true, false, true);
           recordIdIndex = FindIndexAccessor(index);
           if ((recordIdColDef.Indication != "")) {
-            vector3 = ParseHierarchicalIndexSpec(recordIdColDef.Indication);
-            index = FindIndexForDefinition(vector3, true, false, true);
+            recordIdVector = ParseHierarchicalIndexSpec(recordIdColDef.Indication);
+            index = FindIndexForDefinition(recordIdVector, true, false, true);
             indicationIndex = FindIndexAccessor(index);
           }
           else { indicationIndex = recordIdIndex; }

@@ -86,7 +86,7 @@ namespace Fenviria.TurboDBManaged
 		/// <summary>
 		/// The flag selects releasing only read locks, leaving write locks in place.
 		/// </summary>
-		void ReleaseObtainedLocks(bool onylReads);
+		void ReleaseObtainedLocks(bool onlyReads);
 		void ReleaseAllLocks();
 		bool TryAcquireWriteLock(ILocker locker);
 		void ReleaseLock(ILocker locker, LockType type);

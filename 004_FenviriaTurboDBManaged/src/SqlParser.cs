@@ -1581,13 +1581,13 @@ namespace Fenviria.TurboDBManaged {
 					createDictionary = true;
 					ReadNextToken(); 
 				}
-				bool updateDictioary = false;
+				bool updateDictionary = false;
 				if (lastTokenType == TokenType.Update) {
-					updateDictioary = true;
+					updateDictionary = true;
 					ReadNextToken();
 				}
 				result = new CreateIndexStatement(session, tableName, indexName, createDictionary);
-				result.SetIndexDefinition(new FulltextIndexDefinition(dictionaryName, columnNames, updateDictioary));
+				result.SetIndexDefinition(new FulltextIndexDefinition(dictionaryName, columnNames, updateDictionary));
 			} else if (lastTokenType == TokenType.As) { // Expression index
 				IndexExpression indexDefinition = new IndexExpression();
 				ReadNextToken();

@@ -287,8 +287,8 @@ namespace Fenviria.TurboDBManaged
         /// </summary>
         internal bool RequiresTable(Table table){
             AssertOpen();
-            foreach (ColumnDefinition columndDef in columnDefinitions) {
-                if (columndDef is LinkColumnDefinition && ((LinkColumnDefinition)columndDef).LinkedTable == table)
+            foreach (ColumnDefinition columnDef in columnDefinitions) {
+                if (columnDef is LinkColumnDefinition && ((LinkColumnDefinition)columnDef).LinkedTable == table)
                     return true;
             }
             foreach (ForeignKey fk in foreignKeys){

@@ -149,7 +149,7 @@ namespace Fenviria.TurboDBManaged
         StateChangeEventHandler stateChange;
         LocalSession session;
         string password;
-        bool persistsecurityinfo;
+        bool persistSecurityInfo;
 
         TurboDBPasswordNeededEventHandler passwordNeeded;
         TurboDBTransaction currentTransaction;
@@ -336,7 +336,7 @@ namespace Fenviria.TurboDBManaged
                     connectionString.Append(String.Format(";{0}={1}", connStrReadOnlyName, readOnly.ToString()));
                 if ( timeOut != 20 )
                     connectionString.Append(String.Format(";{0}={1}", connStrTimeOutName, timeOut.ToString()));
-                if ( persistsecurityinfo )
+                if ( persistSecurityInfo )
                     connectionString.Append(String.Format(";{0}=\"{1}\"",connStrPassword, password));
                 
                 Log.LogTrace("Getting connection string for {0}", databaseName);
@@ -345,7 +345,7 @@ namespace Fenviria.TurboDBManaged
             }
             set {
                 // Every assignment starts from defaults, so keys left out of the new string do not
-                // keep values from an earlier string. temporaryDirectory and persistsecurityinfo
+                // keep values from an earlier string. temporaryDirectory and persistSecurityInfo
                 // are not reset here and do keep their previous values.
                 databaseName = "";
                 exclusive = false;
@@ -389,7 +389,7 @@ namespace Fenviria.TurboDBManaged
                     else if (String.Compare(paramName, connStrTimeOutName, StringComparison.InvariantCultureIgnoreCase) == 0)
                         timeOut = System.Convert.ToInt32(paramValue);
                     else if(String.Compare(paramName,connStrSavePassword,StringComparison.InvariantCultureIgnoreCase)==0)
-                        persistsecurityinfo = System.Convert.ToBoolean(paramValue);
+                        persistSecurityInfo = System.Convert.ToBoolean(paramValue);
                     else
                         throw new ArgumentException("Unknown parameter name", paramName);
                }

@@ -46,7 +46,7 @@ namespace Fenviria.TurboDBManaged.Ddex
 			// with the values set in TurboDBDataSourceInformation these are [ and ].
 			char ch1 = Convert.ToChar(connection.SourceInformation["IdentifierOpenQuote"]);
 			char ch2 = Convert.ToChar(connection.SourceInformation["IdentifierCloseQuote"]);
-			string text1 = identifierPart as string;
+			string identifierText = identifierPart as string;
 			// Stored procedure names are never quoted, whatever the caller requests.
 			if (typeName == TurboDBDataObjectTypes.StoredProcedure)
 			{
@@ -54,13 +54,13 @@ namespace Fenviria.TurboDBManaged.Ddex
 			}
 			// Parts that already start and end with the quote strings are not quoted again, so
 			// [Table1] stays [Table1] rather than becoming [[Table1]].
-			if (withQuotes && (text1 != null) && !IsQuoted(text1))
+			if (withQuotes && (identifierText != null) && !IsQuoted(identifierText))
 			{
 				// A part that is not a string comes back as null from the "as" cast and is
 				// returned as null.
-				return StringExtensions.QuoteString(text1, ch1, ch2);
+				return StringExtensions.QuoteString(identifierText, ch1, ch2);
 			}
-			return text1;
+			return identifierText;
 		} // FormatPart
 
 		/// <summary>
@@ -85,9 +85,9 @@ namespace Fenviria.TurboDBManaged.Ddex
 		{
 			// This performs plain string prefix and suffix tests using the current culture's
 			// StartsWith and EndsWith.
-			string text1 = (string)connection.SourceInformation["IdentifierOpenQuote"];
-			string text2 = (string)connection.SourceInformation["IdentifierCloseQuote"];
-			return (value.StartsWith(text1) && value.EndsWith(text2));
+			string openQuote = (string)connection.SourceInformation["IdentifierOpenQuote"];
+			string closeQuote = (string)connection.SourceInformation["IdentifierCloseQuote"];
+			return (value.StartsWith(openQuote) && value.EndsWith(closeQuote));
 		} // IsQuoted
 
 

@@ -58,9 +58,9 @@ namespace Fenviria.TurboDBManaged.Design
 
 		protected EnvDTE.Property FindObjectProperty(EnvDTE.Properties properties, string propertyName) {
 			EnvDTE.Property p = null;
-			foreach (EnvDTE.Property p2 in properties) {
-				if (p2.Name == propertyName) {
-					p = p2;
+			foreach (EnvDTE.Property property in properties) {
+				if (property.Name == propertyName) {
+					p = property;
 					break;
 				}
 			}
@@ -75,15 +75,15 @@ namespace Fenviria.TurboDBManaged.Design
 				string basePath = new FileInfo(project.FileName).Directory + @"\";
 				ArrayList dataSets = new ArrayList();
 				Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
-				foreach (Assembly ass in assemblies) {
-					if (!ass.GlobalAssemblyCache) {						 
-						foreach (Type t in ass.GetTypes()) {
+				foreach (Assembly assembly in assemblies) {
+					if (!assembly.GlobalAssemblyCache) {						 
+						foreach (Type t in assembly.GetTypes()) {
 							if (t.IsSubclassOf(typeof(DataSet)) && t.FullName.StartsWith(project.Name)) {
-								DataSet assDataSet = new DataSet(t.FullName);
+								DataSet assemblyDataSet = new DataSet(t.FullName);
 								// Check if there is an equal named dataset is already in the list
 								bool isUnique = true;
-								foreach (DataSet ds2 in dataSets) {
-									if (assDataSet.DataSetName.EndsWith(ds2.DataSetName)) {
+								foreach (DataSet existingDataSet in dataSets) {
+									if (assemblyDataSet.DataSetName.EndsWith(existingDataSet.DataSetName)) {
 										isUnique = false;
 										break;
 									}
@@ -92,8 +92,8 @@ namespace Fenviria.TurboDBManaged.Design
 									try {
 										FileInfo fi = new FileInfo(basePath + t.Name + ".xsd");
 										if (fi.Exists) {
-											assDataSet.ReadXmlSchema(fi.FullName);
-											dataSets.Add(assDataSet);
+											assemblyDataSet.ReadXmlSchema(fi.FullName);
+											dataSets.Add(assemblyDataSet);
 										}
 									} catch (Exception exc) {
 										MessageBox.Show(	"An error occured while adding '" +
