@@ -15,7 +15,6 @@ namespace Fenviria.TurboDBManaged
 
         private int lastId;
         private List<ConnectionInfo> connections = new List<ConnectionInfo>(10);
-        private Dictionary<LocalSession, string> sessionPasswords = new Dictionary<LocalSession, string>();
 
         public ConnectionPool()
         {
@@ -68,10 +67,7 @@ namespace Fenviria.TurboDBManaged
                     connectionInfo.timer = new Timer(new TimerCallback(Timer_Callback), connectionInfo.id, 100, 100);
                 }
                 else
-                {
-                    sessionPasswords.Remove(session);
                     session.Close();
-                }
             }
         }
 
@@ -81,12 +77,10 @@ namespace Fenviria.TurboDBManaged
             lock (connections)
             {
                 int index = FindConnection(location, readOnly, exclusive);
-                string pooledPassword;
-                if (index >= 0 && !(sessionPasswords.TryGetValue(connections[index].session, out pooledPassword) && string.Equals(pooledPassword, password)))
+                if (index >= 0 && connections[index].session.Password != password)
                 {
                     // A parked session opened with another password is closed, so the open below
                     // checks this password as a first open does.
-                    sessionPasswords.Remove(connections[index].session);
                     connections[index].session.Close();
                     ClearConnectionInfo(connections[index]);
                     index = -1;
@@ -102,7 +96,6 @@ namespace Fenviria.TurboDBManaged
                 {
                     session = new LocalSession();
                     session.Open(location, password, cacheSizeMB, timeout);
-                    sessionPasswords[session] = password;
                 }
             }
             return session;
@@ -115,7 +108,6 @@ namespace Fenviria.TurboDBManaged
                 int index = FindConnection(location, readOnly, exclusive);
                 if (index >= 0)
                 {
-                    sessionPasswords.Remove(connections[index].session);
                     connections[index].session.Close();
                     ClearConnectionInfo(connections[index]);
                     Log.LogTrace("Connection {0} closed.", location);
@@ -175,7 +167,6 @@ namespace Fenviria.TurboDBManaged
                 if (index >= 0)
                 {
                     string location = connections[index].session.Location;
-                    sessionPasswords.Remove(connections[index].session);
                     connections[index].session.Close();
                     ClearConnectionInfo(connections[index]);
                     Log.LogTrace("Connection {0} closed.", location);

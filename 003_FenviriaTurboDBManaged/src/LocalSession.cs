@@ -38,6 +38,11 @@ namespace Fenviria.TurboDBManaged
 			get { return this.MainCatalog.Tablespace.FileName; }
 		}
 
+		internal string Password
+		{
+			get { return this.password; }
+		}
+
 		internal Catalog MainCatalog
 		{
 			get { return this.mainCatalog; }
