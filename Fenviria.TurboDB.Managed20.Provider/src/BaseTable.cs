@@ -675,9 +675,12 @@ namespace Fenviria.TurboDBManaged {
       CreateIndexStorage(index);
       EnsureIndexOpen(index);
       try {
-        // If the rebuild fails, for example with a uniqueness violation, the half-built index and
-        // its storage are removed so the table does not keep a broken index.
+        // If the rebuild fails, or a unique index finds equal keys in the rows, the half-built index
+        // and its storage are removed so the table does not keep a broken index.
         RebuildIndex(index);
+        if (unique && !CheckIsIndexUnique(GetIndexAccessor(index))) {
+          throw new TurboDBConstraintViolationException(indexName, "Rows must be unique with respect to this key/index.", null);
+        }
       }
       catch (Exception ) {
         DeleteIndex(index);

@@ -142,6 +142,22 @@ namespace Tests
         }
 
         [Fact]
+        public void CreateUniqueIndexOverEqualKeysIsRefusedAndLeavesNoIndex()
+        {
+            using (TurboDBConnection c = TempDb.Open(TempDb.Create()))
+            {
+                Exec(c, "CREATE TABLE T (Id Integer NOT NULL, Label WChar(20), Qty Integer)");
+                Exec(c, "INSERT INTO T VALUES (@p0, @p1, @p2)", 1, "a", 5);
+                Exec(c, "INSERT INTO T VALUES (@p0, @p1, @p2)", 2, "a", 7);
+                Exec(c, "INSERT INTO T VALUES (@p0, @p1, @p2)", 3, "a", 7);
+                TurboDBException x = Assert.ThrowsAny<TurboDBException>(() => Exec(c, "CREATE UNIQUE INDEX QtyIdx ON T (Qty)"));
+                Assert.Equal("TurboDBConstraintViolationException", x.GetType().Name);
+                Assert.StartsWith("Constraint 'QtyIdx' violated", x.Message);
+                Exec(c, "CREATE INDEX QtyIdx ON T (Qty)");
+            }
+        }
+
+        [Fact]
         public void CreateCatalogMakesADatabaseAndAlterCatalogCompactsThisOne()
         {
             string path = TempDb.Create();
