@@ -291,9 +291,16 @@ namespace Fenviria.TurboDBManaged {
 			// find base fields in sort items and create field replacements for stripped fields
 			if (sortItems != null && sortItems.Count > 0) {
 				TransformUpVisitor v = new TransformUpVisitor(this.fields);
-				foreach (SortItem sortItem in sortItems) {
-					if (sortItem.Expression != null)
-						sortItem.Expression.Traverse(v);
+				for (int i = 0; i < sortItems.Count; i++) {
+					if (sortItems[i].Expression != null) {
+						sortItems[i].Expression.Traverse(v);
+						// A sort item that reads a grouper's column the select list does not hold (an
+						// aggregate only sorted by) is handed on by name, so that the sorter adds it
+						// as it adds any column that is not selected.
+						ColumnReference reference = sortItems[i].Expression.IsColumnReference ? sortItems[i].Expression.GetColumnReference() : null;
+						if (reference != null && this.fields.Find(reference.TableName, reference.ColumnName) == null)
+							sortItems[i] = new SortItem(reference.TableName, reference.ColumnName, sortItems[i].Descending);
+					}
 				}
 			}
 

@@ -125,6 +125,19 @@ namespace Tests
         }
 
         [Fact]
+        public void OrderByAnAggregateThatIsNotSelected()
+        {
+            using (TurboDBConnection connection = TempDb.Open(TempDb.Create()))
+            {
+                TempDb.Execute(connection, "CREATE TABLE T (Id Integer NOT NULL, Label WChar(20), Qty Integer)");
+                TempDb.Execute(connection, "INSERT INTO T VALUES(1, 'b', 5)");
+                TempDb.Execute(connection, "INSERT INTO T VALUES(2, 'a', 7)");
+                TempDb.Execute(connection, "INSERT INTO T VALUES(3, 'a', 9)");
+                Assert.Equal("b;a", Rows(connection, "SELECT Label FROM T GROUP BY Label ORDER BY SUM(Qty)"));
+            }
+        }
+
+        [Fact]
         public void ComputedColumnsKeepTheirNot()
         {
             using (TurboDBConnection connection = TempDb.Open(TempDb.Create()))
