@@ -520,6 +520,7 @@ namespace Fenviria.TurboDBManaged {
 						break;
 					case TurboDBType.Enum:
 					case TurboDBType.Link:
+					case TurboDBType.Relation:
 						result = cursors[cursorIndex].Fields[i].IsDBNull ? Convert.DBNull : cursors[cursorIndex].Fields[i].GetString(false);
 						break;
 					case TurboDBType.SmallInt:

@@ -10,11 +10,11 @@ namespace Fenviria.TurboDBManaged {
 		}
 
 		/// <summary>
-		/// Copies only the branch list, and the branches share their condition and expression
-		/// objects with the source. The sign and value are not copied.
+		/// Copies the sign, the value and every branch with its own condition and expression.
 		/// </summary>
-		public CaseFactor(CaseFactor source) {
-			this.branches = new List<CaseBranch>(source.branches);
+		public CaseFactor(CaseFactor source) : base(source) {
+			foreach(CaseBranch branch in source.branches)
+				this.branches.Add(new CaseBranch(branch.condition == null ? null : branch.condition.Clone(), branch.expression.Clone()));
 		}
 
 		public void AddBranch(SearchCondition condition, Expression expression) {
@@ -81,6 +81,9 @@ namespace Fenviria.TurboDBManaged {
 				domain = inner;
 			}
 			
+			// Without an ELSE branch the result is null when no condition holds.
+			if(branches[branches.Count - 1].condition != null)
+				domain = domain.GetNullableDomain(true);
 			this.value = domain.CreateDataValue();
 		}
 		
@@ -90,9 +93,11 @@ namespace Fenviria.TurboDBManaged {
 
 		/// <summary>
 		/// Branches are tested in order and the first true condition wins; a branch without a
-		/// condition always matches. If nothing matches, value keeps whatever it held before.
+		/// condition always matches. If nothing matches, the value is null.
 		/// </summary>
 		protected override void DoCalculate() {
+			if(branches[branches.Count - 1].condition != null)
+				this.value.SetToDBNull();
 			foreach(CaseBranch branch in branches) {
 				if(branch.condition == null) {
 					// we have an else branch or a constant branch

@@ -9,7 +9,7 @@ namespace Fenviria.TurboDBManaged {
 
 		internal ExpressionSelectElement(ExpressionSelectElement source) {
 			name = source.name;
-			expression = source.expression;
+			expression = source.expression.Clone();
 		}
 
 		internal override SelectElement Clone() {

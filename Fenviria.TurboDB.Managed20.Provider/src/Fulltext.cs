@@ -375,7 +375,7 @@ namespace Fenviria.TurboDBManaged {
 
 
         internal string Text {
-            set { text = value; }
+            set { text = value; position = 0; }
         }
 
 

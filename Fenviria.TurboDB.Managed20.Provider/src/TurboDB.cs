@@ -846,7 +846,8 @@ namespace Fenviria.TurboDBManaged
                     {
                         if ( sortItem.Expression != null )
                         {
-                            if ( newIndexDefinition != null )
+                            // An expression index is always ascending, so a descending item is left to the sorter.
+                            if ( newIndexDefinition != null || sortItem.Descending )
                             {
                                 newIndexDefinition = null;
                                 break;

@@ -118,6 +118,9 @@ namespace Tests
         [InlineData("SELECT FullName FROM Person WHERE (CASE WHEN (Age > 35) THEN 1 ELSE 0 END) = 1 ORDER BY FullName", "Bert;Carl")]
         [InlineData("SELECT DISTINCT CAST(Age AS INTEGER) FROM Person ORDER BY 1", ";30;40")]
         [InlineData("SELECT StdDev(Age) FROM Person WHERE Age > @x", "")]
+        [InlineData("SELECT FullName, CASE WHEN Age < @x THEN 'young' END FROM Person ORDER BY FullName", "Anna,young;Bert,;Carl,;Dora,")]
+        [InlineData("SELECT DISTINCT -CASE WHEN Age < 35 THEN 1000 ELSE 2000 END FROM Person", "-1000;-2000")]
+        [InlineData("SELECT FullName FROM Person ORDER BY Upper(FullName) DESC", "Dora;Carl;Bert;Anna")]
         public void Select(string sql, string expected)
         {
             using (TurboDBConnection connection = Persons())
