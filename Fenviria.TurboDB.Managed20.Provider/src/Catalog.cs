@@ -53,6 +53,9 @@ namespace Fenviria.TurboDBManaged
 							if (fk.ParentTable == table)
 							{
 								childTable.EnsureForeignKeyOpen(fk);
+								// An update that keeps the referenced key leaves the child rows alone.
+								if (newRecord != null && !ParentKeyChanged(table, fk, prevRecord, newRecord))
+									continue;
 								ForeignKey.Action action = newRecord == null ? fk.DeleteAction : fk.UpdateAction;
 								BlockStatement stmt;
 								switch (action)
@@ -122,11 +125,11 @@ namespace Fenviria.TurboDBManaged
 							if (fk.ParentTable == table)
 							{
 								EnsureForeignKeyOpen(childTable, fk);
-								// Only Reject rules are checked here. Rows covered by the other
-								// rules are handled by AdjustForeignKeys instead of blocking the
-								// change.
+								// Only Reject rules are checked here, and an update only when it
+								// changes the referenced key. Rows covered by the other rules are
+								// handled by AdjustForeignKeys instead of blocking the change.
 								if ((newRecord == null && fk.DeleteAction == ForeignKey.Action.Reject) ||
-									(newRecord != null && fk.UpdateAction == ForeignKey.Action.Reject))
+									(newRecord != null && fk.UpdateAction == ForeignKey.Action.Reject && ParentKeyChanged(table, fk, prevRecord, newRecord)))
 								{
 									if (childTable.FindCorrespondingRecord(fk.Index, table, fk.ParentIndex, prevRecord))
 										throw new TurboDBConstraintViolationException(fk.Name, fk.SqlText, null);
@@ -135,6 +138,17 @@ namespace Fenviria.TurboDBManaged
 						}
 					}
 			}
+		}
+
+		private static bool ParentKeyChanged(Table table, ForeignKey fk, byte[] prevRecord, byte[] newRecord)
+		{
+			for (int col = 0; col < fk.ParentIndex.Definition.Length; ++col)
+			{
+				ColumnDefinition cd = table.ColumnDefinitions[((IndexVector)fk.ParentIndex.Definition)[col].ColumnIndex];
+				if (!object.Equals(Table.GetRecordValue(prevRecord, cd), Table.GetRecordValue(newRecord, cd)))
+					return true;
+			}
+			return false;
 		}
 
 		// interface
@@ -742,7 +756,8 @@ namespace Fenviria.TurboDBManaged
 
 				if (fk.DeleteAction != ForeignKey.Action.Reject)
 				{
-					fk.SetDeleteActionStatement(CreateForeignKeyDeleteStatement(table, fk.ParentTable, fk));
+					// SET NULL and SET DEFAULT keep the child rows and set their key like an update.
+					fk.SetDeleteActionStatement(fk.DeleteAction == ForeignKey.Action.Cascade ? CreateForeignKeyDeleteStatement(table, fk.ParentTable, fk) : CreateForeignKeyUpdateStatement(table, fk.ParentTable, fk));
 					fk.DeleteActionStatement.Setup(null);
 				}
 			}

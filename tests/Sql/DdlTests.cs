@@ -84,7 +84,8 @@ namespace Tests
                 Assert.Equal(new[] { "11|2" }, Rows(c, "SELECT * FROM Child"));
                 TurboDBException x = Assert.ThrowsAny<TurboDBException>(() => Exec(c, "DELETE FROM Parent WHERE Id = @p0", 2));
                 Assert.StartsWith("Constraint 'Keep' violated", x.Message);
-                Assert.Equal(new[] { "2|p2" }, Rows(c, "SELECT * FROM Parent"));
+                Assert.Equal(1, Exec(c, "UPDATE Parent SET Label = @p0 WHERE Id = @p1", "q2", 2));
+                Assert.Equal(new[] { "2|q2" }, Rows(c, "SELECT * FROM Parent"));
             }
         }
 
