@@ -26,17 +26,19 @@ namespace TurboDBPilot
     }
 
     /// <summary>
-    /// Every child element must be a commands element, otherwise this throws; the tables list is
-    /// never filled from XML.
+    /// Every child element must be a tables or commands element, otherwise this throws.
     /// </summary>
     public Database(XmlElement element)
     {
       Name = element.GetAttribute(DatabaseDirectory.nameTag);
       dataSource = element.GetAttribute(DatabaseDirectory.dataSourceTag);
-      // Deserialize the commands element.
+      // Deserialize the tables and commands elements.
       for (XmlNode cmdNode = element.FirstChild; cmdNode != null; cmdNode = cmdNode.NextSibling)
       {
-        if (cmdNode.Name.Equals(DatabaseDirectory.commandsTag, StringComparison.InvariantCultureIgnoreCase))
+        if (cmdNode.Name.Equals(DatabaseDirectory.tablesTag, StringComparison.InvariantCultureIgnoreCase))
+          for (XmlNode tableNode = cmdNode.FirstChild; tableNode != null; tableNode = tableNode.NextSibling)
+            tables.Add(new Table { Name = ((XmlElement)tableNode).GetAttribute(DatabaseDirectory.nameTag) });
+        else if (cmdNode.Name.Equals(DatabaseDirectory.commandsTag, StringComparison.InvariantCultureIgnoreCase))
           for (XmlNode commandNode = cmdNode.FirstChild; commandNode != null; commandNode = commandNode.NextSibling)
             commands.Add(new Command((XmlElement)commandNode, this));
         else
@@ -57,8 +59,12 @@ namespace TurboDBPilot
       XmlElement dbNode = document.CreateElement(DatabaseDirectory.databaseTag);
       dbNode.SetAttribute(DatabaseDirectory.nameTag, Name);
       dbNode.SetAttribute(DatabaseDirectory.dataSourceTag, dataSource);
-      // A commands element is always written, even when the list is empty, so the reader sees the
-      // expected shape.
+      // The tables and commands elements are always written, even when a list is empty, so the
+      // reader sees the expected shape.
+      XmlElement tablesNode = document.CreateElement(DatabaseDirectory.tablesTag);
+      dbNode.AppendChild(tablesNode);
+      foreach (Table table in tables)
+        table.CreateXml(document, tablesNode);
       XmlElement commandsNode = document.CreateElement(DatabaseDirectory.commandsTag);
       dbNode.AppendChild(commandsNode);
       foreach (Command cmd in commands)

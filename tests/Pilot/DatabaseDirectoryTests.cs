@@ -10,14 +10,14 @@ namespace Tests
     {
         const string directoryXml =
             "<turboDBDirectory>" +
-            "<database name=\"Sales\" datasource=\"C:\\Data\\Sales.dat\"><commands>" +
+            "<database name=\"Sales\" datasource=\"C:\\Data\\Sales.dat\"><tables><table name=\"Customers\" /><table name=\"Orders\" /></tables><commands>" +
             "<command name=\"CustomerById\"><text>SELECT * FROM Customers WHERE Id = :Id</text><parameters>" +
             "<parameter name=\"Id\" direction=\"Input\" datatype=\"Int32\" />" +
             "<parameter name=\"Count\" direction=\"Output\" datatype=\"Int64\" />" +
             "</parameters></command>" +
             "<command name=\"AllOrders\"><text>SELECT * FROM Orders</text><parameters /></command>" +
             "</commands></database>" +
-            "<database name=\"Stock\" datasource=\"C:\\Data\\Stock.dat\"><commands>" +
+            "<database name=\"Stock\" datasource=\"C:\\Data\\Stock.dat\"><tables /><commands>" +
             "<command name=\"SetAmount\"><text>UPDATE Items SET Amount = :Amount</text><parameters>" +
             "<parameter name=\"Amount\" direction=\"Input\" datatype=\"Double\" />" +
             "</parameters></command>" +
@@ -53,9 +53,9 @@ namespace Tests
         }
 
         [Fact]
-        public void DatabaseChildOtherThanCommandsThrows()
+        public void DatabaseChildOtherThanTablesAndCommandsThrows()
         {
-            Exception e = Assert.Throws<Exception>(() => Load("<turboDBDirectory><database name=\"Sales\" datasource=\"Sales.dat\"><tables /></database></turboDBDirectory>"));
+            Exception e = Assert.Throws<Exception>(() => Load("<turboDBDirectory><database name=\"Sales\" datasource=\"Sales.dat\"><views /></database></turboDBDirectory>"));
             Assert.Equal("database tag requires children tables and commands.", e.Message);
         }
 
