@@ -66,6 +66,8 @@ namespace Tests
             using (Form form = new Form())
             {
                 DataConnectionUIControl control = Show(form, properties);
+                Find<ComboBox>(control, "encryptionMethodCombobox").SelectedItem = "Fast";
+                Find<TextBox>(control, "passwordTextBox").Text = "pw";
 
                 Assert.Equal(shownTitle, AnswerDialogs(path, () => Find<Button>(control, "dsCreateBtn").PerformClick()));
             }
@@ -74,7 +76,11 @@ namespace Tests
             Assert.Equal(created, File.Exists(path));
             Assert.Equal(created ? path : "old.tdbd", properties["DataSource"]);
             if (created)
-                TempDb.Open(path).Dispose();
+                using (TurboDBConnection connection = EncryptionTests.Connect(path, "pw"))
+                {
+                    connection.Open();
+                    Assert.Equal(EncryptionType.Fast, connection.EncryptionType);
+                }
         }
 
         /// <summary>

@@ -101,7 +101,7 @@ namespace Tests
             return path;
         }
 
-        private static TurboDBConnection Connect(string path, string password)
+        internal static TurboDBConnection Connect(string path, string password)
         {
             TurboDBConnection connection = new TurboDBConnection(path);
             connection.Exclusive = false;

@@ -167,6 +167,9 @@ namespace Fenviria.TurboDBManaged.Ddex
                     using (TurboDBConnection tempcon = new TurboDBConnection())
                     {//needs a connection to create a database
                         tempcon.SetDataSource(dbSaveFileDialog.FileName);
+                        // The entries of encryptionMethodCombobox, in the order Load adds them.
+                        tempcon.EncryptionType = new[] { EncryptionType.None, EncryptionType.Simple, EncryptionType.Fast, EncryptionType.AES }[encryptionMethodCombobox.SelectedIndex];
+                        tempcon.SetPassword(passwordTextBox.Text.Trim());
                         tempcon.CreateDatabase(default(TurboDBDatabaseType));
                     }
 
