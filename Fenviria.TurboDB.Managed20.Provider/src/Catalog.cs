@@ -140,15 +140,16 @@ namespace Fenviria.TurboDBManaged
 			}
 		}
 
+		/// <summary>
+		/// Compares the two records' keys of the parent index the way the index itself does.
+		/// </summary>
 		private static bool ParentKeyChanged(Table table, ForeignKey fk, byte[] prevRecord, byte[] newRecord)
 		{
-			for (int col = 0; col < fk.ParentIndex.Definition.Length; ++col)
-			{
-				ColumnDefinition cd = table.ColumnDefinitions[((IndexVector)fk.ParentIndex.Definition)[col].ColumnIndex];
-				if (!object.Equals(Table.GetRecordValue(prevRecord, cd), Table.GetRecordValue(newRecord, cd)))
-					return true;
-			}
-			return false;
+			byte[] prevKey = new byte[fk.ParentIndex.ValueSize];
+			byte[] newKey = new byte[fk.ParentIndex.ValueSize];
+			table.CalcIndexValue(prevRecord, 0, fk.ParentIndex.Definition, prevKey);
+			table.CalcIndexValue(newRecord, 0, fk.ParentIndex.Definition, newKey);
+			return table.CompareIndexKeys(prevKey, 0, newKey, 0, fk.ParentIndex.Definition) != 0;
 		}
 
 		// interface
